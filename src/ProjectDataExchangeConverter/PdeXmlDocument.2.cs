@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 using Lorvinor.Ets4Addins.ProjectDataExchange.XmlData;
-using Knx.Ets.Common.Types;
 using Knx.Ets.Common.Types.Enumerations;
 using DataSet = System.Data.DataSet;
 using Path = System.IO.Path;

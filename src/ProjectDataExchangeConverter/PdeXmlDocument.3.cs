@@ -78,36 +78,36 @@ namespace ProjectDataExchangeConverter
         new List<Tuple<DeviceInstanceData, string, string, string, ushort>>();
       foreach ( DataRow row in deviceDt.Rows.Cast<DataRow>() )
       {
-        string id = idCol != null ? ParseString( row[ idCol ], processedStrings: true ) : null;
-        string address = addrCol != null ? ParseString( row[ addrCol ], processedStrings: true ) : null;
+        string id = idCol != null ? ParseString( row[ idCol ], emptyAsNull: true ) : null;
+        string address = addrCol != null ? ParseString( row[ addrCol ], emptyAsNull: true ) : null;
         // A missing column passes null to ParseInt. The result is narrowed to a byte, so only
         // 0–255 map to distinct segment numbers.
         byte lineSegment = (byte)ParseInt( lineSegCol != null ? row[ lineSegCol ] : null );
-        string nameText = nameCol != null ? ParseString( row[ nameCol ], processedStrings: true ) : null;
-        string spaceId = spaceIdCol != null ? ParseString( row[ spaceIdCol ], processedStrings: true ) : null;
-        string spaceName = spaceNameCol != null ? ParseString( row[ spaceNameCol ], processedStrings: true ) : null;
-        string spacePath = spacePathCol != null ? ParseString( row[ spacePathCol ], processedStrings: true ) : null;
-        string tradeId = tradeIdCol != null ? ParseString( row[ tradeIdCol ], processedStrings: true ) : null;
-        string tradeName = tradeNameCol != null ? ParseString( row[ tradeNameCol ], processedStrings: true ) : null;
-        string tradePath = tradePathCol != null ? ParseString( row[ tradePathCol ], processedStrings: true ) : null;
-        string commentText = commentCol != null ? ParseString( row[ commentCol ], processedStrings: true ) : null;
-        string description = descriptionCol != null ? ParseString( row[ descriptionCol ], processedStrings: true ) : null;
+        string nameText = nameCol != null ? ParseString( row[ nameCol ], emptyAsNull: true ) : null;
+        string spaceId = spaceIdCol != null ? ParseString( row[ spaceIdCol ], emptyAsNull: true ) : null;
+        string spaceName = spaceNameCol != null ? ParseString( row[ spaceNameCol ], emptyAsNull: true ) : null;
+        string spacePath = spacePathCol != null ? ParseString( row[ spacePathCol ], emptyAsNull: true ) : null;
+        string tradeId = tradeIdCol != null ? ParseString( row[ tradeIdCol ], emptyAsNull: true ) : null;
+        string tradeName = tradeNameCol != null ? ParseString( row[ tradeNameCol ], emptyAsNull: true ) : null;
+        string tradePath = tradePathCol != null ? ParseString( row[ tradePathCol ], emptyAsNull: true ) : null;
+        string commentText = commentCol != null ? ParseString( row[ commentCol ], emptyAsNull: true ) : null;
+        string description = descriptionCol != null ? ParseString( row[ descriptionCol ], emptyAsNull: true ) : null;
         CompletionStatus compStatus = (CompletionStatus)ParseEnum( compStatusCol != null ? row[ compStatusCol ] : null,
           CompletionStatus.Undefined, context.CompletionStatusTextConverter );
-        string serialNumberText = serialNumberCol != null ? ParseString( row[ serialNumberCol ], processedStrings: true ) : null;
-        string manufacturer = manufCol != null ? ParseString( row[ manufCol ], processedStrings: true ) : null;
-        string orderNumber = orderNumberCol != null ? ParseString( row[ orderNumberCol ], processedStrings: true ) : null;
-        string productName = productCol != null ? ParseString( row[ productCol ], processedStrings: true ) : null;
-        string applicationName = applicationCol != null ? ParseString( row[ applicationCol ], processedStrings: true ) : null;
+        string serialNumberText = serialNumberCol != null ? ParseString( row[ serialNumberCol ], emptyAsNull: true ) : null;
+        string manufacturer = manufCol != null ? ParseString( row[ manufCol ], emptyAsNull: true ) : null;
+        string orderNumber = orderNumberCol != null ? ParseString( row[ orderNumberCol ], emptyAsNull: true ) : null;
+        string productName = productCol != null ? ParseString( row[ productCol ], emptyAsNull: true ) : null;
+        string applicationName = applicationCol != null ? ParseString( row[ applicationCol ], emptyAsNull: true ) : null;
         bool? addrLoaded = addrLoadedCol != null ? ParseNullableBoolean( row[ addrLoadedCol ] ) : null;
         bool? appLoaded = appLoadedCol != null ? ParseNullableBoolean( row[ appLoadedCol ] ) : null;
         bool? commLoaded = commLoadedCol != null ? ParseNullableBoolean( row[ commLoadedCol ] ) : null;
         bool? paraLoaded = paraLoadedCol != null ? ParseNullableBoolean( row[ paraLoadedCol ] ) : null;
         bool? phyAddrLoaded = phyAddrLoadedCol != null ? ParseNullableBoolean( row[ phyAddrLoadedCol ] ) : null;
-        string templDeviceId = templDeviceIdCol != null ? ParseString( row[ templDeviceIdCol ], processedStrings: true ) : null;
-        string templDeviceName = templDeviceNameCol != null ? ParseString( row[ templDeviceNameCol ], processedStrings: true ) : null;
-        string templDeviceAddress = templDeviceAddrCol != null ? ParseString( row[ templDeviceAddrCol ], processedStrings: true ) : null;
-        string groupAddresses = groupAddressesCol != null ? ParseString( row[ groupAddressesCol ], processedStrings: true ) : null;
+        string templDeviceId = templDeviceIdCol != null ? ParseString( row[ templDeviceIdCol ], emptyAsNull: true ) : null;
+        string templDeviceName = templDeviceNameCol != null ? ParseString( row[ templDeviceNameCol ], emptyAsNull: true ) : null;
+        string templDeviceAddress = templDeviceAddrCol != null ? ParseString( row[ templDeviceAddrCol ], emptyAsNull: true ) : null;
+        string groupAddresses = groupAddressesCol != null ? ParseString( row[ groupAddressesCol ], emptyAsNull: true ) : null;
 
         // A row without an Id gets a generated local id only when it carries space or trade data,
         // because those references point at the device by id. The id is also written back into the
@@ -516,8 +516,9 @@ namespace ProjectDataExchangeConverter
           }
         }
 
-        // If available we evaluate the Group Addresses.
-        if ( !string.IsNullOrEmpty( groupAddresses ) )
+        // If available we evaluate the Group Addresses. A GroupObject table carries the same
+        // connections with the objects' details, so it alone is read when present.
+        if ( !string.IsNullOrEmpty( groupAddresses ) && dataSet.Tables[ "GroupObject" ] == null )
         {
           // Each match gives one group object number and its list of group addresses. A device may
           // list several group objects in one cell.

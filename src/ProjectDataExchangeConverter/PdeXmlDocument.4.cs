@@ -3,16 +3,10 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Lorvinor.Ets4Addins.ProjectDataExchange.XmlData;
-using Lorvinor.EtsApps.AppFramework.Interfaces;
 using Lorvinor.EtsApps.AppFramework.Model;
-using Knx.EtsItf;
-using Knx.EtsItf.XmlModel;
-using Knx.EtsPluginLib;
 
-using ProjectDataExchangeConverter.Common;
 using ProjectDataExchangeConverter.Model;
 using ProjectDataExchangeConverter.Properties;
-using ProjectDataExchangeConverter.Common.Visitors;
 
 namespace ProjectDataExchangeConverter
 {

@@ -319,7 +319,7 @@ namespace ProjectDataExchangeConverter
 			// A device without a line shows "--.--.---". With a line but no full address it shows
 			// area and line only, e.g. "01.02.---".
 			string address = device.Line != null ?
-				(device.FullAddress is IndividualAddressData ia
+				(device.FullAddress is IndividualAddress ia
 				? ia.ToString()
 				: $"{device.Area?.Address:D2}.{device.Line.Address:D2}.---") :
 				"--.--.---";

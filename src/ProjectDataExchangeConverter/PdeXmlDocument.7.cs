@@ -4,7 +4,6 @@ using System.Data;
 using System.Linq;
 using Lorvinor.Ets4Addins.ProjectDataExchange.XmlData;
 using Knx.Ets.Common.Types.Enumerations;
-using Knx.Ets.Common.Types.XmlData;
 
 namespace ProjectDataExchangeConverter
 {
@@ -25,7 +24,7 @@ namespace ProjectDataExchangeConverter
             // same Id.
             if (String.IsNullOrEmpty(device.Id))
             {
-                device.Id = this.CreateLocalId();
+                device.Id = CreateLocalId();
             }
 
             string manufacturer = templateData?.ManufacturerName;
@@ -33,7 +32,7 @@ namespace ProjectDataExchangeConverter
             // used when no name is found and the ID is non-zero.
             if (String.IsNullOrEmpty(manufacturer) && device.ManufacturerID != 0)
             {
-                manufacturer = this.ParseManufacturer(string.Format("{0}", device.ManufacturerID), context.ManufacturerIdConverter);
+                manufacturer = ParseManufacturer(string.Format("{0}", device.ManufacturerID), context.ManufacturerIdConverter);
             }
 
             // Objects with no channel name are collected under "", which sorts first, so every
@@ -293,7 +292,7 @@ namespace ProjectDataExchangeConverter
 
                     if (String.IsNullOrEmpty(groupAddress.Id))
                     {
-                        groupAddress.Id = this.CreateLocalId();
+                        groupAddress.Id = CreateLocalId();
                     }
 
                     dataTable.Rows.Add(new object[] { groupAddress.Id, address, groupAddress.Name,
@@ -343,7 +342,7 @@ namespace ProjectDataExchangeConverter
             }
             if (String.IsNullOrEmpty(groupRange.Id))
             {
-                groupRange.Id = this.CreateLocalId();
+                groupRange.Id = CreateLocalId();
             }
 
             dataTable.Rows.Add(new object[] {

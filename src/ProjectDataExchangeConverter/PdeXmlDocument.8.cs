@@ -33,10 +33,6 @@ namespace ProjectDataExchangeConverter
         private static readonly char[] GroupAddressListSeparators = new char[6] { ' ', '\n', '\r', ',', ';', '\t' };
         private static readonly char[] IndividualAddressSeparators = new char[5] { '.', ' ', '#', '_', ':' };
         /// <summary>
-        /// Beinhaltet alle Projekt-Daten.
-        /// </summary>
-        public ProjectData Data { get; }
-        /// <summary>
         /// Falls back to three-level formatting when the project information is absent or carries
         /// no style.
         /// </summary>

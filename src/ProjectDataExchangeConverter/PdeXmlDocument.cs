@@ -44,7 +44,7 @@ namespace ProjectDataExchangeConverter
         // is rewrapped as a format error. I/O errors propagate unchanged.
         throw new FileFormatException(
             new Uri(path),
-            Properties.Resources.UnexpectedFileFormat,
+            string.Format(Properties.Resources.UnexpectedFileFormat, path),
             ex);
       }
     }

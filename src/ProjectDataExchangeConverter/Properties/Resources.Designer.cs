@@ -1842,7 +1842,7 @@ namespace ProjectDataExchangeConverter.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Communication.
+        ///   Looks up a localized string similar to C.
         /// </summary>
         public static string CommunicationFlag {
             get {
@@ -2067,7 +2067,7 @@ namespace ProjectDataExchangeConverter.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to The keys {{{0}}} are present {1} times, but should be unique!.
+        ///   Looks up a localized string similar to The key {{{0}}} is present more than once, but should be unique!.
         /// </summary>
         public static string InfoLog_IdNotUnique {
             get {
@@ -2166,7 +2166,7 @@ namespace ProjectDataExchangeConverter.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to ETS Project Files (.knxproj)|*.knxproj.
+        ///   Looks up a localized string similar to Project Data Exchange Files (*.xml, *.csv, *.zip, *.xlsx, *.xlsm)|*.xml;*.csv;*.zip;*.xlsx;*.xlsm.
         /// </summary>
         public static string OpenFileFilter {
             get {
@@ -2211,7 +2211,7 @@ namespace ProjectDataExchangeConverter.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Read.
+        ///   Looks up a localized string similar to R.
         /// </summary>
         public static string ReadFlag {
             get {
@@ -2220,7 +2220,7 @@ namespace ProjectDataExchangeConverter.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Read on Init.
+        ///   Looks up a localized string similar to I.
         /// </summary>
         public static string ReadOnInitFlag {
             get {
@@ -2292,7 +2292,7 @@ namespace ProjectDataExchangeConverter.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Transmit.
+        ///   Looks up a localized string similar to T.
         /// </summary>
         public static string TransmitFlag {
             get {
@@ -2310,7 +2310,7 @@ namespace ProjectDataExchangeConverter.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Update.
+        ///   Looks up a localized string similar to U.
         /// </summary>
         public static string UpdateFlag {
             get {
@@ -2409,7 +2409,7 @@ namespace ProjectDataExchangeConverter.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Write.
+        ///   Looks up a localized string similar to W.
         /// </summary>
         public static string WriteFlag {
             get {

@@ -8,7 +8,6 @@ using System.Xml.Serialization;
 using Lorvinor.EtsApps.AppFramework.Model;
 using Lorvinor.Ets4Addins.ProjectDataExchange.XmlData.Properties;
 using Knx.Ets.Common.Types.Enumerations;
-using Knx.Ets.Common.Types.LogicalEditorData;
 
 namespace Lorvinor.Ets4Addins.ProjectDataExchange.XmlData
 {

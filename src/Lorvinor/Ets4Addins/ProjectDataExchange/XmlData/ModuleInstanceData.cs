@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Serialization;
 using Lorvinor.Ets4Addins.ProjectDataExchange.XmlData.Properties;
-using Knx.Ets.Common.Types.LogicalEditorData;
+using Lorvinor.EtsApps.AppFramework.Model;
 
 namespace Lorvinor.Ets4Addins.ProjectDataExchange.XmlData
 {
