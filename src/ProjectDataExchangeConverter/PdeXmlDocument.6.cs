@@ -167,6 +167,7 @@ namespace ProjectDataExchangeConverter
 			AddSpacesToDataSet(context, dataSet);
 			AddTradesToDataSet(context, dataSet);
 			AddDevicesToDataSet(context, dataSet);
+			AddIpConfigsToDataSet(context, dataSet);
 			AddGroupObjectsToDataSet(context, dataSet);
 			AddChannelsToDataSet(context, dataSet);
 			AddParametersToDataSet(context, dataSet);

@@ -235,7 +235,7 @@ namespace ProjectDataExchangeConverter
             if (device.IpConfig != null)
             {
                 dataTable.Rows.Add(new object[] { device.Id, deviceAddress, device.Segment?.Number, device.Name, device.Description,
-                        device.IpConfig.Assign, device.IpConfig.DefaultGateway, device.IpConfig.IpAddress, device.IpConfig.SubnetMask, device.IpConfig.MacAddress});
+                        device.IpConfig.Assign, device.IpConfig.IpAddress, device.IpConfig.DefaultGateway, device.IpConfig.SubnetMask, device.IpConfig.MacAddress});
             }
         }
 

@@ -36,7 +36,10 @@ namespace ProjectDataExchangeConverter
         /// Falls back to three-level formatting when the project information is absent or carries
         /// no style.
         /// </summary>
-        private Knx.Ets.Common.Types.Enumerations.GroupAddressStyle GroupAddressStyle => Data.ProjectInformation?.GroupAddressStyle ?? Knx.Ets.Common.Types.Enumerations.GroupAddressStyle.ThreeLevel;
+        private Knx.Ets.Common.Types.Enumerations.GroupAddressStyle GroupAddressStyle =>
+            Data.ProjectInformation == null || Data.ProjectInformation.GroupAddressStyle == Knx.Ets.Common.Types.Enumerations.GroupAddressStyle.Undefined
+                ? Knx.Ets.Common.Types.Enumerations.GroupAddressStyle.ThreeLevel
+                : Data.ProjectInformation.GroupAddressStyle;
         private class TransformFromDataSetContext
         {
             public readonly AdaptableEnumTextConverter BuildingPartTextConverter;

@@ -453,6 +453,7 @@ namespace ProjectDataExchangeConverter
       TransformTradesFromDataSet(context, dataSet, project);
       // Spaces and trades are transformed before devices.
       TransformDevicesFromDataSet(context, dataSet, project);
+      TransformIPConfigsFromDataSet(context, dataSet, project);
       TransformParametersFromDataSet(context, dataSet, project);
       TransformGroupObjectsFromDataSet(context, dataSet, project);
       TransformChannelsFromDataSet(context, dataSet, project);

@@ -24,6 +24,8 @@ namespace ProjectDataExchangeConverter.Tests
             var reloaded = PdeXmlDocument.Load(back).TransformToDataSet();
             Assert.Equal(Helpers.Dump(original), Helpers.Dump(reloaded));
             Assert.Equal("CRW-U-", original.Tables["GroupObject"].Rows[0]["Flags"]);
+            var ipConfig = reloaded.Tables["IPConfig"].Rows.Cast<DataRow>().Single();
+            Assert.Equal(new object[] { "Manual", "192.0.2.10", "192.0.2.1", "255.255.255.0", "00:11:22:33:44:55" }, ipConfig.ItemArray.Skip(5));
         }
     
 
@@ -65,6 +67,15 @@ namespace ProjectDataExchangeConverter.Tests
             data.Tables["GroupAddress"].Rows[1]["Address"] = "1/x/2";
             var project = PdeXmlDocument.TransformFromDataSet(data);
             Assert.DoesNotContain(project.DefaultInstallation.GroupAddresses, a => a.Id == "P-0001-0_GA-2");
+        }
+
+        [Fact]
+        public void ProjectWithoutGroupAddressStyleGivesThreeLevelAddresses()
+        {
+            string path = Helpers.TempFile("NoStyle.xml");
+            File.WriteAllText(path, File.ReadAllText(Helpers.DataPath("Project.xml")).Replace("GroupAddressStyle=\"ThreeLevel\" ", ""));
+            var data = PdeXmlDocument.Load(path).TransformToDataSet();
+            Assert.Equal("01/1/001", data.Tables["GroupAddress"].Rows[0]["Address"]);
         }
 
         [Fact]
