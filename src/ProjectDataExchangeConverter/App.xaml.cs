@@ -76,6 +76,12 @@ namespace ProjectDataExchangeConverter
             }
 
             DispatcherUnhandledException += OnDispatcherUnhandledException;
+            if (args.Count > 0)
+            {
+                // The StartupUri window is made after OnStartup, so the file is opened once it stands.
+                Dispatcher.BeginInvoke(new Action(() => ((MainWindowVM)MainWindow.DataContext).OpenCommand.Execute(args[0])));
+            }
+
             base.OnStartup(e);
         }
 

@@ -132,7 +132,7 @@ namespace ProjectDataExchangeConverter
 					var templates = Templates;
 					if (!templates.Any())
 					{
-						((IDialogService)_serviceProvider.GetService(typeof(IDialogService)))?.ShowMessageBox(Properties.Resources.Error_TemplateFileNotFound, MessageBoxButton.OK, MessageBoxImage.Hand, MessageBoxResult.None);
+						((IDialogService)_serviceProvider.GetService(typeof(IDialogService)))?.ShowMessageBox(string.Format(Properties.Resources.Error_TemplateFileNotFound, OutputFormat, "*" + GetExtension(_outputFormat), _templateDir), MessageBoxButton.OK, MessageBoxImage.Hand, MessageBoxResult.None);
 					}
 					if (Properties.Settings.Default.Template != null)
 					{
