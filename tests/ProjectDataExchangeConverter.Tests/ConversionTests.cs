@@ -24,6 +24,7 @@ namespace ProjectDataExchangeConverter.Tests
             var reloaded = PdeXmlDocument.Load(back).TransformToDataSet();
             Assert.Equal(Helpers.Dump(original), Helpers.Dump(reloaded));
             Assert.Equal("CRW-U-", original.Tables["GroupObject"].Rows[0]["Flags"]);
+            Assert.Equal("MD-1_M-1_MI-1", project.DefaultInstallation.GetDeviceById("P-0001-0_DI-1").ModuleInstances.Single().Id);
             var ipConfig = reloaded.Tables["IPConfig"].Rows.Cast<DataRow>().Single();
             Assert.Equal(new object[] { "Manual", "192.0.2.10", "192.0.2.1", "255.255.255.0", "00:11:22:33:44:55" }, ipConfig.ItemArray.Skip(5));
         }
