@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.IO;
 using System.Linq;
+using Knx.Ets.Common.Types.Enumerations;
 using Lorvinor.Ets4Addins.ProjectDataExchange.XmlData;
 using Xunit;
 
@@ -77,6 +78,24 @@ namespace ProjectDataExchangeConverter.Tests
             File.WriteAllText(path, File.ReadAllText(Helpers.DataPath("Project.xml")).Replace("GroupAddressStyle=\"ThreeLevel\" ", ""));
             var data = PdeXmlDocument.Load(path).TransformToDataSet();
             Assert.Equal("01/1/001", data.Tables["GroupAddress"].Rows[0]["Address"]);
+        }
+
+        [Fact]
+        public void NamingFileRenamesEnumTextsBothWays()
+        {
+            string naming = Path.Combine(Path.GetDirectoryName(typeof(PdeXmlDocument).Assembly.Location), "Naming.txt");
+            File.WriteAllText(naming, "[CompletionStatus]\n# comment\nEditing=In progress\n");
+            try
+            {
+                var data = PdeXmlDocument.Load(Helpers.DataPath("Project.xml")).TransformToDataSet();
+                Assert.Equal("In progress", data.Tables["Device"].Rows[0]["CompletionStatus"]);
+                var device = PdeXmlDocument.TransformFromDataSet(data).DefaultInstallation.GetDeviceById("P-0001-0_DI-1");
+                Assert.Equal(CompletionStatus.Editing, device.CompletionStatus);
+            }
+            finally
+            {
+                File.Delete(naming);
+            }
         }
 
         [Fact]
