@@ -209,9 +209,10 @@ namespace ProjectDataExchangeConverter
 
                         // Add throws if two function types share a Text or translation. It also
                         // throws if a real type's text is one of the fallback names inserted below
-                        // for an earlier type.
+                        // for an earlier type. A translation that differs only in case is the same
+                        // key to this map.
                         converter._externalToInternal.Add(text, id);
-                        if (translation != null && translation != text)
+                        if (translation != null && !string.Equals(translation, text, StringComparison.CurrentCultureIgnoreCase))
                             converter._externalToInternal.Add(translation, id);
 
                         // Add fallback names...

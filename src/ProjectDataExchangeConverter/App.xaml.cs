@@ -68,7 +68,7 @@ namespace ProjectDataExchangeConverter
                 // OverrideMetadata may only run once per process, so a failure is swallowed.
                 FrameworkElement.LanguageProperty.OverrideMetadata(
                       typeof(FrameworkElement),
-                      new FrameworkPropertyMetadata(XmlLanguage.GetLanguage(CultureInfo.CurrentCulture.IetfLanguageTag)));
+                      new FrameworkPropertyMetadata(XmlLanguage.GetLanguage(CultureInfo.CurrentUICulture.IetfLanguageTag)));
             }
             catch
             {

@@ -42,12 +42,14 @@ namespace ProjectDataExchangeConverter
                 // Test for overridden update info URI
                 List<string> uris = new List<string>();
                 // A per-user registry value replaces both default feed addresses entirely.
-                RegistryKey configKey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\LorviNor\ProjectDataExchangeConverter\4.0");
-                if (configKey != null)
+                using (RegistryKey configKey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\LorviNor\ProjectDataExchangeConverter\4.0"))
                 {
-                    string uri = (string)configKey.GetValue("UpdateInfoUri");
-                    if (uri != null)
-                        uris.Add(uri);
+                    if (configKey != null)
+                    {
+                        string uri = (string)configKey.GetValue("UpdateInfoUri");
+                        if (uri != null)
+                            uris.Add(uri);
+                    }
                 }
 
                 if (uris.Count == 0)

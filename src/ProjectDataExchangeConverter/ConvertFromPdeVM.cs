@@ -294,11 +294,15 @@ namespace ProjectDataExchangeConverter
 
 					case OutputFormat.Excel:
 					case OutputFormat.ExcelWithMacros:
-						// With no template found, nothing is written, yet the conversion still
-						// counts as done.
+						// With no template found, the Template getter has shown why; nothing is
+						// written and the conversion does not count as done.
 						if (Template != null)
 						{
 							ExcelFile.CreateFromDataSet(data, OutputFile, Path.Combine(_templateDir, Template), ProcessSheet, AddComments);
+						}
+						else
+						{
+							return;
 						}
 
 						break;
@@ -320,7 +324,7 @@ namespace ProjectDataExchangeConverter
 				Mouse.OverrideCursor = null;
 			}
 
-			// Runs outside the try block, so it is reached only when conversion did not throw.
+			// Runs outside the try block, so it is reached only when the output was written.
 			if (OpenAfterConversion)
 			{
 				Process.Start(OutputFile);

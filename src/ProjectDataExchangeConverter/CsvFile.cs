@@ -125,7 +125,7 @@ namespace ProjectDataExchangeConverter
 				row = csvReader.GetNextRow();
 
 				// The line after a section marker is taken as header only when headers are
-				// enabled.
+				// enabled; otherwise it is the first data line.
 				if (row != null && !IsSectionSeparator(row) && table.Columns.Count == 0 && settings.WithHeaders)
 				{
 					foreach (var s in row)
@@ -135,11 +135,11 @@ namespace ProjectDataExchangeConverter
 						else
 							table.Columns.Add(GetNextColumnHeader(table), typeof(string));
 					}
+
+					// Reads past the header.
+					row = csvReader.GetNextRow();
 				}
 
-				// Reads past the header; without headers the first data line after the marker is
-				// skipped here.
-				row = csvReader.GetNextRow();
 				while (row != null && !IsSectionSeparator(row))
 				{
 					// Adding to many columns will create empty ones to fit the extra column(s)

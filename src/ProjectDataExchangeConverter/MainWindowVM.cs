@@ -262,10 +262,9 @@ namespace ProjectDataExchangeConverter
                             // Only .csv entries are read; every other zip entry is skipped.
                             foreach (var entry in zip.Entries.Where(a => a.FileName.EndsWith(".csv", StringComparison.OrdinalIgnoreCase)))
                             {
-                                // The table is named by the text before the first dot, so
-                                // "rooms.v2.csv" becomes "rooms". Two entries with the same prefix
-                                // give duplicate table names.
-                                var fileName = entry.FileName.Split('.')[0];
+                                // The table is named by the entry name less ".csv", so
+                                // "rooms.v2.csv" becomes "rooms.v2".
+                                var fileName = entry.FileName.Substring(0, entry.FileName.Length - ".csv".Length);
                                 using (var fileStream = entry.OpenReader())
                                 using (var stream = new StreamReader(fileStream))
                                 {

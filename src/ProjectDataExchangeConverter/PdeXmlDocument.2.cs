@@ -205,10 +205,10 @@ namespace ProjectDataExchangeConverter
             }
           }
           // Rows with neither a resolvable SpaceId nor a SpaceName are dropped and never attached
-          // anywhere.
+          // anywhere. The space is already resolved, so no building part is passed for the check.
           if (functionSpace != null)
           {
-            var function = TransformFunctionsFromDataSet (context, functionRow, installation, functionSpace,
+            var function = TransformFunctionsFromDataSet (context, functionRow, installation, null,
                                                           functionSpaceIdColumn, functionSpaceNameColumn, functionTypeColumn, functionGroupAddressesColumn,
                                                           functionIdColumn, functionNumberColumn, functionNameColumn, functionCommentColumn, functionDescriptionColumn, functionCompletionStatusColumn);
             if (function != null)

@@ -178,7 +178,7 @@ namespace ProjectDataExchangeConverter
                             parameterInstance = new ParameterInstanceData()
                             {
                                 ParameterRefId = refId,
-                                ApplProgIndex = string.IsNullOrEmpty(applProgIndex) ? 0u : 1u,
+                                ApplProgIndex = string.IsNullOrEmpty(applProgIndex) ? 0u : Convert.ToUInt32(applProgIndex),
                                 Name = name,
                                 ParameterType = type,
                                 Text = text,
@@ -196,7 +196,7 @@ namespace ProjectDataExchangeConverter
                             parameterInstance = new ParameterInstanceData()
                             {
                                 ParameterRefId = refId,
-                                ApplProgIndex = string.IsNullOrEmpty(applProgIndex) ? 0u : 1u,
+                                ApplProgIndex = string.IsNullOrEmpty(applProgIndex) ? 0u : Convert.ToUInt32(applProgIndex),
                                 Name = name,
                                 ParameterType = type,
                                 Text = text,

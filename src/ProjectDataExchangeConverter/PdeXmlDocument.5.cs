@@ -596,7 +596,8 @@ namespace ProjectDataExchangeConverter
                     return new int?();
                 if (char.IsDigit(str[0]))
                     return new int?(Convert.ToInt32(str));
-                return new int?(str.Trim().Length);
+                // A number after spaces or with a sign is read as a number, other text by its length.
+                return new int?(int.TryParse(str.Trim(), out int number) ? number : str.Trim().Length);
             }
             return new int?(Convert.ToInt32(value));
         }
@@ -616,7 +617,8 @@ namespace ProjectDataExchangeConverter
                     return @default;
                 if (char.IsDigit(str[0]))
                     return Convert.ToInt32(str);
-                return str.Trim().Length;
+                // A number after spaces or with a sign is read as a number, other text by its length.
+                return int.TryParse(str.Trim(), out int number) ? number : str.Trim().Length;
             }
             return Convert.ToInt32(value);
         }

@@ -39,9 +39,10 @@ namespace ProjectDataExchangeConverter
             // device gets one row per distinct channel name.
             foreach (var channelGroup in device.ComObjectInstances.GroupBy(a => a.ChannelName ?? "").OrderBy(a => a.Key))
             {
-                // Only the first connector of each communication object counts, and a group
-                // address shared by several objects of the channel is taken once.
-                var groupAddressData = channelGroup.Select(devobj => devobj.Connectors.FirstOrDefault()).Where(conn => conn != null).Select(conn => conn?.GroupAddressData).Distinct(new GroupAddressEqualityComparer()).ToList();
+                // Only the first connector of each communication object counts, a connector without
+                // a group address is skipped, and a group address shared by several objects of the
+                // channel is taken once.
+                var groupAddressData = channelGroup.Select(devobj => devobj.Connectors.FirstOrDefault()).Where(conn => conn != null).Select(conn => conn?.GroupAddressData).Where(ga => ga != null).Distinct(new GroupAddressEqualityComparer()).ToList();
                 string buildingFunction = "(not used)";
                 if (groupAddressData.Any())
                 {
@@ -73,9 +74,8 @@ namespace ProjectDataExchangeConverter
                                     // innermost range and the group address name stay aligned at
                                     // the end of every list. Example: counts of 3 and 4 give the
                                     // 3-entry list one "" at index 1, making both 4 long. A list
-                                    // of only 1 entry (no parent range) would give index -1 and
-                                    // throw.
-                                    list.Insert(list.Count - 2, "");
+                                    // of only 1 entry (no parent range) is padded at its start.
+                                    list.Insert(Math.Max(list.Count - 2, 0), "");
                                 }
                             }
 
@@ -245,8 +245,8 @@ namespace ProjectDataExchangeConverter
 
             // Range names are read back from the GroupRange table, so that table has to be filled
             // before this method runs. Its Address column holds strings such as "01" or "01/2",
-            // matching the way the lookups below build their keys. Two rows with the same address
-            // would make Add throw.
+            // matching the way the lookups below build their keys. Of two rows with the same address,
+            // as in two installations, the first one's name is kept.
             if (GroupAddressStyle == GroupAddressStyle.ThreeLevel || GroupAddressStyle == GroupAddressStyle.Undefined)
             {
                 DataTable tmpDt = result.Tables["GroupRange"];
@@ -256,7 +256,7 @@ namespace ProjectDataExchangeConverter
                 {
                     string name = groupNameColumn != null? ParseString(row[groupNameColumn], true) : null;
                     string address = groupAdddressColumn != null? ParseString(row[groupAdddressColumn], true) : null;
-                    if (!String.IsNullOrEmpty(name) && !String.IsNullOrEmpty(address))
+                    if (!String.IsNullOrEmpty(name) && !String.IsNullOrEmpty(address) && !groupAddressToName.ContainsKey(address))
                     {
                         groupAddressToName.Add(address, name);
                     }

@@ -43,7 +43,7 @@ namespace ProjectDataExchangeConverter
         // Only InvalidOperationException, which the XML deserializer uses for malformed content,
         // is rewrapped as a format error. I/O errors propagate unchanged.
         throw new FileFormatException(
-            new Uri(path),
+            new Uri(Path.GetFullPath(path)),
             string.Format(Properties.Resources.UnexpectedFileFormat, path),
             ex);
       }
@@ -562,8 +562,11 @@ namespace ProjectDataExchangeConverter
 
         // NOTE In version 0.7.0 of PDE, the level column is set to 1 for all
         // folders, although they can also have a level of 0. We therefore first
-        // try to parse the group address itself to determine the level.
-        int level = ParseInt(levelCol != null ? item[levelCol] : null, address != null ? address.Count(a => a == '/') : 0);
+        // try to parse the group address itself to determine the level. Free-style ranges such
+        // as "0-2047" carry no level in their address.
+        int level = address != null && !address.Contains("-")
+            ? address.Count(a => a == '/')
+            : ParseInt(levelCol != null ? item[levelCol] : null, address != null ? address.Count(a => a == '/') : 0);
 
         string name = nameCol != null ? ParseString(item[nameCol], true) : null;
         string comment = commentCol != null ? ParseString(item[commentCol], true) : null;
@@ -801,10 +804,9 @@ namespace ProjectDataExchangeConverter
       // rows. Explicit ranges always take precedence.
       if (!installation.GroupRanges.Any() && groupRangeTable.Rows.Count == 0)
       {
-        // Derived entries come out in no guaranteed order, yet the range transform relies on
-        // parents coming before children. A middle group could end up at the top level if it is
-        // read first.
-        foreach (var new_range in derivedRanges)
+        // The range transform relies on parents coming before children, so the entries are taken
+        // in address order: "01", "01/1", "01/2", "02".
+        foreach (var new_range in derivedRanges.OrderBy(r => r.Key, StringComparer.Ordinal))
         {
           int level = 0;
           var levels = new_range.Key.Split('/');

@@ -88,7 +88,7 @@ namespace ProjectDataExchangeConverter.Tests
                 {
                     using (var stream = new StreamReader(entry.OpenReader()))
                     {
-                        read.Tables.Add(CsvFile.Parse(stream, new CsvFileSettings { WithHeaders = true }, entry.FileName.Split('.')[0]));
+                        read.Tables.Add(CsvFile.Parse(stream, new CsvFileSettings { WithHeaders = true }, entry.FileName.Substring(0, entry.FileName.Length - ".csv".Length)));
                     }
                 }
             }
@@ -96,6 +96,16 @@ namespace ProjectDataExchangeConverter.Tests
             Assert.Equal(Helpers.Dump(original), Helpers.Dump(ConvertBack(read)));
         }
     
+
+        [Fact]
+        public void SectionedCsvKeepsEveryRowAndSection()
+        {
+            var withoutHeaders = CsvFile.Parse(new StringReader("--- A ---\n1\t2\n3\t4\n"), new CsvFileSettings());
+            Assert.Equal(2, withoutHeaders.Tables["A"].Rows.Count);
+
+            var adjacent = CsvFile.Parse(new StringReader("--- A ---\n--- B ---\nx\ty\n1\t2\n"), new CsvFileSettings { WithHeaders = true });
+            Assert.Equal("1", adjacent.Tables["B"].Rows.Cast<DataRow>().Single()["x"]);
+        }
 
         private static UpdateInfo LookForUpdatesIn(params string[] versions)
         {
