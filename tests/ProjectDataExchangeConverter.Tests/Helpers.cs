@@ -17,6 +17,21 @@ namespace ProjectDataExchangeConverter.Tests
         }
 
         /// <summary>
+        /// A copy of Project.xml with each pair of texts replaced, the first of a pair by the second.
+        /// </summary>
+        public static string ProjectWith(params string[] replacements)
+        {
+            string text = File.ReadAllText(DataPath("Project.xml"));
+            for (int i = 0; i < replacements.Length; i += 2)
+            {
+                text = text.Replace(replacements[i], replacements[i + 1]);
+            }
+            string path = TempFile("Project.xml");
+            File.WriteAllText(path, text);
+            return path;
+        }
+
+        /// <summary>
         /// Writes the sectioned CSV file as ConvertFromPdeVM.Convert does for OutputFormat.CsvFile.
         /// </summary>
         public static void WriteSectionedCsv(DataSet data, string path)

@@ -54,10 +54,11 @@ namespace Lorvinor.Ets4Addins.ProjectDataExchange
 
         /// <summary>
         /// The initial values here must match the DefaultValue attributes, since serializers may
-        /// omit values equal to those defaults. ExcludeParameters is marked true but starts false.
+        /// omit values equal to those defaults.
         /// </summary>
         public ExportOptions()
         {
+            ExcludeParameters = true;
             ExcludeProductDataList = true;
             ExcludeIdMapping = true;
             ExportEtsSelectionOnly = false;

@@ -70,9 +70,8 @@ namespace Lorvinor.Ets4Addins.ProjectDataExchange.XmlData
 			set
 			{
 				_idAttribute = value;
-				// The prefix is stripped only when an Id was already set; on a fresh object the
-				// full attribute text, including "DO-", becomes Id.
-				if (!string.IsNullOrEmpty(_id) && !string.IsNullOrEmpty(_idAttribute) && _idAttribute.StartsWith("DO-"))
+				// A "DO-" prefix is stripped, so "DO-42" gives Id "42"; other text becomes Id as it is.
+				if (!string.IsNullOrEmpty(_idAttribute) && _idAttribute.StartsWith("DO-"))
 				{
 					_id = _idAttribute.Substring(3);
 				}

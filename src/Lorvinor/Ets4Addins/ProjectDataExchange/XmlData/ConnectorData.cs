@@ -48,7 +48,7 @@ namespace Lorvinor.Ets4Addins.ProjectDataExchange.XmlData
 			_comObjectInstanceData = comObjectInstanceData;
 
 			// connect the communication objects with the group address instances
-			if (context.GroupAddresses.TryGetValue(GroupAddressRefId, out GroupAddressData groupAddressData))
+			if (GroupAddressRefId != null && context.GroupAddresses.TryGetValue(GroupAddressRefId, out GroupAddressData groupAddressData))
 			{
 				GroupAddressData = groupAddressData;
 			}

@@ -912,13 +912,12 @@ namespace Lorvinor.Ets4Addins.ProjectDataExchange.XmlData
                     _infoLogs = new List<InfoLog>();
                 }
 
-                // Each read appends all module logs again, so repeated reads grow the list with
-                // duplicates of module entries.
+                // Module logs not yet in the list are appended, so repeated reads add no duplicates.
                 if (_moduleInstances != null)
                 {
                     foreach (ModuleInstanceData moduleDataInfoLog in _moduleInstances)
                     {
-                        _infoLogs.AddRange(moduleDataInfoLog.InfoLogList);
+                        _infoLogs.AddRange(moduleDataInfoLog.InfoLogList.Except(_infoLogs).ToList());
                     }
                 }
 

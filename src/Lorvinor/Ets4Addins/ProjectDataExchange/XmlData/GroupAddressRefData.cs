@@ -70,8 +70,8 @@ namespace Lorvinor.Ets4Addins.ProjectDataExchange.XmlData
 			// first, so references must be resolved after the group addresses have been
 			// deserialized.
 			_buildingFunctionData = buildingFunctionData;
-			// An unknown RefId leaves GroupAddressData null rather than failing.
-			if(context.GroupAddresses.TryGetValue(RefId, out var groupAddressData))
+			// A missing or unknown RefId leaves GroupAddressData null rather than failing.
+			if(RefId != null && context.GroupAddresses.TryGetValue(RefId, out var groupAddressData))
 			{
 				this.GroupAddressData = groupAddressData;
 			}

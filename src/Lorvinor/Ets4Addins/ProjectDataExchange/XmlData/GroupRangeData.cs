@@ -220,13 +220,14 @@ namespace Lorvinor.Ets4Addins.ProjectDataExchange.XmlData
 				ushort iAddress = Convert.ToUInt16(this.Address);
 				// Derives missing bounds from Address: at top level Address is the main group
 				// (start = Address * 2048), and one level down it is the middle group ORed into
-				// the parent's start (Address * 256). Deeper ranges are left unchanged.
+				// the parent's start (Address * 256), without the 1 that a start of 0 was moved
+				// to. Deeper ranges are left unchanged.
 				if (this.RangeStart == 0)
 				{
 					if (this.ParentGroupRangeData == null)
 						this.RangeStart = (ushort)(iAddress << 11);
 					else if (this.ParentGroupRangeData.ParentGroupRangeData == null)
-						this.RangeStart = (ushort)(this.ParentGroupRangeData.RangeStart | (iAddress << 8));
+						this.RangeStart = (ushort)((this.ParentGroupRangeData.RangeStart & ~1) | (iAddress << 8));
 				}
 				// Example: top-level Address 3 gives 6144 to 8191; as a child of that range,
 				// Address 2 gives 6656 to 6911.

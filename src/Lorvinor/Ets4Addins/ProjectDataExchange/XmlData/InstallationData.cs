@@ -348,7 +348,8 @@ namespace Lorvinor.Ets4Addins.ProjectDataExchange.XmlData
 				Name = null;
 
 			this.Project = project;
-
+			// The Id is rebuilt now that the project is linked, e.g. InstallationId 1 gives "P-0A-1".
+			this.InstallationId = this.InstallationId;
 
 			//  iterate over members, groups & ranges first (serialization order)
 			if (_groupRanges != null)

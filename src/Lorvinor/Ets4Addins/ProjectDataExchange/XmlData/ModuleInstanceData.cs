@@ -156,7 +156,7 @@ namespace Lorvinor.Ets4Addins.ProjectDataExchange.XmlData
 
         /// <summary>
         /// Unlike the device's list, this one holds only the module's own entries; the device
-        /// copies them into its list every time its InfoLogList is read.
+        /// copies those it lacks into its list whenever its InfoLogList is read.
         /// </summary>
         internal List<InfoLog> InfoLogList => _infoLogs ?? (_infoLogs = new List<InfoLog>());
 

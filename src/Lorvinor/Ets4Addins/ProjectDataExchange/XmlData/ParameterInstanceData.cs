@@ -67,13 +67,12 @@ namespace Lorvinor.Ets4Addins.ProjectDataExchange.XmlData
         public string RawValue { get; set; }
 
         /// <summary>
-        /// With DefaultValue(true), true is left out of the file, so a missing attribute should
-        /// mean true. The new-object default is false, though, and the deserializer does not apply
-        /// DefaultValue.
+        /// With DefaultValue(true), true is left out of the file, so a missing attribute means
+        /// true; the deserializer does not apply DefaultValue, so a new object starts true.
         /// </summary>
         [XmlAttribute("IsUserWritable")]
         [DefaultValue(true)]
-        public bool IsUserWritable { get; set; }
+        public bool IsUserWritable { get; set; } = true;
 
         #endregion
 

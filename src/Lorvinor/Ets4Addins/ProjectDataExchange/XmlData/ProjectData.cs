@@ -47,9 +47,9 @@ namespace Lorvinor.Ets4Addins.ProjectDataExchange.XmlData
 
         public void Save(string fileName)
         {
-            // Path.GetDirectoryName returns an empty string for a bare file name, and
-            // Directory.CreateDirectory throws on that.
-            if (!Directory.Exists(Path.GetDirectoryName(fileName)))
+            // Path.GetDirectoryName returns an empty string for a bare file name, which names the
+            // current folder and is not created.
+            if (!string.IsNullOrEmpty(Path.GetDirectoryName(fileName)) && !Directory.Exists(Path.GetDirectoryName(fileName)))
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(fileName));
             }
@@ -523,10 +523,10 @@ namespace Lorvinor.Ets4Addins.ProjectDataExchange.XmlData
                                         if (words.Length >= 3)
                                         {
                                             // if it can be converted, just go outta here
-                                            Convert.ToInt16(words[0]);
-                                            Convert.ToInt16(words[1]);
-
-                                            return true;
+                                            if (short.TryParse(words[0], out _) && short.TryParse(words[1], out _))
+                                            {
+                                                return true;
+                                            }
                                         }
                                     }
 
@@ -578,14 +578,19 @@ namespace Lorvinor.Ets4Addins.ProjectDataExchange.XmlData
         // Removes duplicates from collection, optionally merging item to duplicate found
         void RemoveDuplicates<T, TKey>(List<T> collection, Func<T, TKey> key, Action<T, T> merge = null)
         {
-            // The first item for each key is kept and later ones are merged into it. A null key
-            // throws in TryGetValue, but the tuple key used for products never is null.
+            // The first item for each key is kept and later ones are merged into it. Items with a
+            // null key are all kept, since TryGetValue throws on null.
             var lookup = new Dictionary<TKey, T>();
             // The list is iterated over a copy because collection.Remove changes it during the
             // loop.
             foreach (var item in collection.ToList())
             {
                 var id = key(item);
+                if (id == null)
+                {
+                    continue;
+                }
+
                 if (lookup.TryGetValue(id, out var existing))
                 {
                     merge?.Invoke(existing, item);

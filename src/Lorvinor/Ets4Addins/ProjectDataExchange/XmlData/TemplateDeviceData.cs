@@ -277,6 +277,7 @@ namespace Lorvinor.Ets4Addins.ProjectDataExchange.XmlData
         /// </summary>
         internal void AfterDeserialize(DeserializationContext context, ProjectData projectData)
         {
+            this.Project = projectData;
             if (this.Id == "")
             {
                 this.Id = null;

@@ -45,9 +45,15 @@ namespace Lorvinor.EtsApps.AppFramework.Service
             {
                 // Window.GetWindow can return null when the object is not yet in a window; the
                 // visual-tree walk and then the application's main window are tried in turn, and
-                // Owner may still be null if none exists.
+                // Owner may still be null if none exists. The UI objects are read on their own
+                // thread.
                 if (_owner == null)
                 {
+                    if (!_dependencyObject.CheckAccess())
+                    {
+                        return _dependencyObject.Dispatcher.Invoke(() => Owner);
+                    }
+
                     // Try to get the window the first approach
                     _owner = Window.GetWindow(_dependencyObject);
                     if (_owner == null)
