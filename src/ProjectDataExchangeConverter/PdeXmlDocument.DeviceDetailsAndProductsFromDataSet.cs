@@ -30,16 +30,16 @@ namespace ProjectDataExchangeConverter
             DataTable dataTable;
             if ((dataTable = dataSet.Tables["IPConfig"]) == null)
                 return;
-            DataColumn dataColumn1 = dataTable.Columns["DeviceId"];
-            DataColumn dataColumn2 = dataTable.Columns["DeviceAddress"];
-            DataColumn dataColumn3 = dataTable.Columns["DeviceLineSegmentNumber"];
-            DataColumn dataColumn4 = dataTable.Columns["DeviceName"];
-            DataColumn dataColumn6 = dataTable.Columns["Assign"];
-            DataColumn dataColumn7 = dataTable.Columns["IpAddress"];
-            DataColumn dataColumn8 = dataTable.Columns["DefaultGateway"];
-            DataColumn dataColumn9 = dataTable.Columns["SubnetMask"];
-            DataColumn dataColumn10 = dataTable.Columns["MacAddress"];
-            InstallationData installationData = project.Installations.FirstOrDefault<InstallationData>();
+            DataColumn deviceIdColumn = dataTable.Columns["DeviceId"];
+            DataColumn deviceAddressColumn = dataTable.Columns["DeviceAddress"];
+            DataColumn deviceLineSegmentNumberColumn = dataTable.Columns["DeviceLineSegmentNumber"];
+            DataColumn deviceNameColumn = dataTable.Columns["DeviceName"];
+            DataColumn assignColumn = dataTable.Columns["Assign"];
+            DataColumn ipAddressColumn = dataTable.Columns["IpAddress"];
+            DataColumn defaultGatewayColumn = dataTable.Columns["DefaultGateway"];
+            DataColumn subnetMaskColumn = dataTable.Columns["SubnetMask"];
+            DataColumn macAddressColumn = dataTable.Columns["MacAddress"];
+            InstallationData installationData = project.Installations.FirstOrDefault();
             if (installationData == null)
             {
                 installationData = new InstallationData();
@@ -57,10 +57,10 @@ namespace ProjectDataExchangeConverter
             }
             // The Id lookup is built only when the table has a DeviceId column, so rows never look
             // for an Id that cannot be read.
-            Dictionary<string, DeviceInstanceData> dictionary = null;
-            if (dataColumn1 != null)
+            Dictionary<string, DeviceInstanceData> idToDevice = null;
+            if (deviceIdColumn != null)
             {
-                dictionary = new Dictionary<string, DeviceInstanceData>();
+                idToDevice = new Dictionary<string, DeviceInstanceData>();
                 foreach (AreaData area in topologyData.Areas)
                 {
                     foreach (LineData line in area.Lines)
@@ -73,86 +73,86 @@ namespace ProjectDataExchangeConverter
                             // non-empty Id, and that aborts the whole transform; devices with a
                             // null or empty Id are skipped and can only be found by address.
                             if (!string.IsNullOrEmpty(device.Id))
-                                dictionary.Add(device.Id, device);
+                                idToDevice.Add(device.Id, device);
                         }
                     }
                 }
                 foreach (DeviceInstanceData unassignedDevice in topologyData.UnassignedDevices)
                 {
                     if (!string.IsNullOrEmpty(unassignedDevice.Id))
-                        dictionary.Add(unassignedDevice.Id, unassignedDevice);
+                        idToDevice.Add(unassignedDevice.Id, unassignedDevice);
                 }
             }
             foreach (DataRow row in dataTable.Rows.Cast<DataRow>())
             {
-                string id = dataColumn1 != null ? PdeXmlDocument.ParseString(row[dataColumn1], true) : (string)null;
-                string participantAddress = PdeXmlDocument.ParseString(dataColumn2 != null ? row[dataColumn2] : (object)null, true);
-                // The address is parsed only when present; the tuple is null when there is no
+                string id = deviceIdColumn != null ? ParseString(row[deviceIdColumn], true) : null;
+                string participantAddress = ParseString(deviceAddressColumn != null ? row[deviceAddressColumn] : null, true);
+                // The address is parsed only when present; the pair is null when there is no
                 // address, and either item may be null when the text cannot be read.
-                Tuple<byte?, byte?> tuple = string.IsNullOrEmpty(participantAddress) ? (Tuple<byte?, byte?>)null : PdeXmlDocument.ParseIndividualAddress(participantAddress);
+                Tuple<byte?, byte?> individualAddress = string.IsNullOrEmpty(participantAddress) ? null : ParseIndividualAddress(participantAddress);
                 // A missing or empty segment column gives 0, which places the device on the line
                 // itself. The int is cut to a byte, so 256 becomes 0 and 257 becomes 1.
-                byte b = (byte)PdeXmlDocument.ParseInt(dataColumn3 != null ? row[dataColumn3] : (object)null);
-                string str1 = dataColumn4 != null ? PdeXmlDocument.ParseString(row[dataColumn4], true) : (string)null;
-                string str2 = dataColumn6 != null ? PdeXmlDocument.ParseString(row[dataColumn6], true) : (string)null;
-                string str3 = dataColumn7 != null ? PdeXmlDocument.ParseString(row[dataColumn7], true) : (string)null;
-                string str4 = dataColumn8 != null ? PdeXmlDocument.ParseString(row[dataColumn8], true) : (string)null;
-                string str5 = dataColumn9 != null ? PdeXmlDocument.ParseString(row[dataColumn9], true) : (string)null;
-                string mac = dataColumn10 != null ? PdeXmlDocument.ParseString(row[dataColumn10], true) : (string)null;
+                byte lineSegmentNumber = (byte)ParseInt(deviceLineSegmentNumberColumn != null ? row[deviceLineSegmentNumberColumn] : null);
+                string deviceName = deviceNameColumn != null ? ParseString(row[deviceNameColumn], true) : null;
+                string assign = assignColumn != null ? ParseString(row[assignColumn], true) : null;
+                string ipAddress = ipAddressColumn != null ? ParseString(row[ipAddressColumn], true) : null;
+                string defaultGateway = defaultGatewayColumn != null ? ParseString(row[defaultGatewayColumn], true) : null;
+                string subnetMask = subnetMaskColumn != null ? ParseString(row[subnetMaskColumn], true) : null;
+                string macAddress = macAddressColumn != null ? ParseString(row[macAddressColumn], true) : null;
 
                 DeviceInstanceData deviceInstanceData = null;
 
                 // Locate device by Id attribute.
-                if (id == null || dictionary == null || !dictionary.TryGetValue(id, out deviceInstanceData))
+                if (id == null || idToDevice == null || !idToDevice.TryGetValue(id, out deviceInstanceData))
                 {
                     // Optionally attempt to use participant address.
-                    if (participantAddress != null && tuple != null && (tuple.Item1 != null && tuple.Item2 != null))
+                    if (participantAddress != null && individualAddress != null && individualAddress.Item1 != null && individualAddress.Item2 != null)
                     {
                         // The first address byte holds the area in its high nibble and the line in
                         // its low nibble, e.g. 0x12 gives area 1 and line 2.
-                        byte item1 = (byte)((uint)tuple.Item1.Value >> 4);
-                        byte num2 = (byte)((int)tuple.Item1.Value & 15);
+                        byte areaNumber = (byte)(individualAddress.Item1.Value >> 4);
+                        byte lineNumber = (byte)(individualAddress.Item1.Value & 15);
                         // Missing areas, lines and segments are created on demand, so a row can
                         // build topology that the project did not declare before.
-                        AreaData area = topologyData.FindArea(item1);
+                        AreaData area = topologyData.FindArea(areaNumber);
                         if (area == null)
                         {
-                            area = new AreaData(item1);
+                            area = new AreaData(areaNumber);
                             topologyData.AddArea(area);
                         }
-                        LineData line = area.FindLine(num2);
+                        LineData line = area.FindLine(lineNumber);
                         if (line == null)
                         {
                             // New lines and segments get the default medium and a zero second
                             // argument because the row carries neither.
-                            line = new LineData(num2, default(MediumTypeNumber), 0UL);
+                            line = new LineData(lineNumber, default(MediumTypeNumber), 0);
                             area.AddLine(line);
                         }
                         // Segment number 0 means the device belongs to the line itself rather than
                         // to a segment.
-                        if (b != (byte)0)
+                        if (lineSegmentNumber != 0)
                         {
-                            SegmentData segmentData = line.FindSegment(b);
+                            SegmentData segmentData = line.FindSegment(lineSegmentNumber);
                             if (segmentData == null)
                             {
-                                segmentData = new SegmentData(b, default(MediumTypeNumber), 0UL);
+                                segmentData = new SegmentData(lineSegmentNumber, default(MediumTypeNumber), 0);
                                 line.AddSegment(segmentData);
                             }
-                            deviceInstanceData = segmentData.FindDevice(tuple.Item2.Value);
+                            deviceInstanceData = segmentData.FindDevice(individualAddress.Item2.Value);
                             if (deviceInstanceData == null)
                             {
                                 // A device that is not found at this address is created bare. This
                                 // table holds no product data, unlike the Channel table.
-                                deviceInstanceData = new DeviceInstanceData(tuple.Item2.Value);
+                                deviceInstanceData = new DeviceInstanceData(individualAddress.Item2.Value);
                                 segmentData.AddDevice(deviceInstanceData);
                             }
                         }
                         else
                         {
-                            deviceInstanceData = line.FindDevice(tuple.Item2.Value);
+                            deviceInstanceData = line.FindDevice(individualAddress.Item2.Value);
                             if (deviceInstanceData == null)
                             {
-                                deviceInstanceData = new DeviceInstanceData(tuple.Item2.Value);
+                                deviceInstanceData = new DeviceInstanceData(individualAddress.Item2.Value);
                                 line.AddDevice(deviceInstanceData);
                             }
                         }
@@ -163,11 +163,11 @@ namespace ProjectDataExchangeConverter
                 {
                     var ipConfigData = new IPConfigData
                     {
-                        Assign = str2,
-                        DefaultGateway = str4,
-                        IpAddress = str3,
-                        SubnetMask = str5,
-                        MacAddress = mac,
+                        Assign = assign,
+                        DefaultGateway = defaultGateway,
+                        IpAddress = ipAddress,
+                        SubnetMask = subnetMask,
+                        MacAddress = macAddress,
                     };
 
                     // Each matching row replaces the device's IP configuration, so when several
@@ -188,22 +188,22 @@ namespace ProjectDataExchangeConverter
             DataTable dataTable;
             if ((dataTable = dataSet.Tables["Channel"]) == null)
                 return;
-            DataColumn dataColumn1 = dataTable.Columns["DeviceId"];
-            DataColumn dataColumn2 = dataTable.Columns["Id"];
-            DataColumn dataColumn3 = dataTable.Columns["DeviceAddress"];
-            DataColumn dataColumn4 = dataTable.Columns["DeviceLineSegmentNumber"];
-            DataColumn dataColumn5 = dataTable.Columns["DeviceName"];
-            DataColumn dataColumn6 = dataTable.Columns["Manufacturer"];
-            DataColumn dataColumn7 = dataTable.Columns["OrderNumber"];
-            DataColumn dataColumn8 = dataTable.Columns["Product"];
-            DataColumn dataColumn9 = dataTable.Columns["ApplicationProgram"];
-            DataColumn dataColumn10 = dataTable.Columns["TemplateDeviceName"];
-            DataColumn dataColumn11 = dataTable.Columns["ChannelName"];
-            DataColumn dataColumn12 = dataTable.Columns["GroupAddresses"];
+            DataColumn deviceIdColumn = dataTable.Columns["DeviceId"];
+            DataColumn idColumn = dataTable.Columns["Id"];
+            DataColumn deviceAddressColumn = dataTable.Columns["DeviceAddress"];
+            DataColumn deviceLineSegmentNumberColumn = dataTable.Columns["DeviceLineSegmentNumber"];
+            DataColumn deviceNameColumn = dataTable.Columns["DeviceName"];
+            DataColumn manufacturerColumn = dataTable.Columns["Manufacturer"];
+            DataColumn orderNumberColumn = dataTable.Columns["OrderNumber"];
+            DataColumn productColumn = dataTable.Columns["Product"];
+            DataColumn applicationProgramColumn = dataTable.Columns["ApplicationProgram"];
+            DataColumn templateDeviceNameColumn = dataTable.Columns["TemplateDeviceName"];
+            DataColumn channelNameColumn = dataTable.Columns["ChannelName"];
+            DataColumn groupAddressesColumn = dataTable.Columns["GroupAddresses"];
 
             // Same installation and topology bootstrap as for IP settings, so either table can be
             // read first.
-            InstallationData installationData = project.Installations.FirstOrDefault<InstallationData>();
+            InstallationData installationData = project.Installations.FirstOrDefault();
             if (installationData == null)
             {
                 installationData = new InstallationData();
@@ -217,10 +217,10 @@ namespace ProjectDataExchangeConverter
                 topologyData = new TopologyData();
                 installationData.TopologyData = topologyData;
             }
-            Dictionary<string, DeviceInstanceData> dictionary = null;
-            if (dataColumn1 != null)
+            Dictionary<string, DeviceInstanceData> idToDevice = null;
+            if (deviceIdColumn != null)
             {
-                dictionary = new Dictionary<string, DeviceInstanceData>();
+                idToDevice = new Dictionary<string, DeviceInstanceData>();
                 foreach (AreaData area in topologyData.Areas)
                 {
                     foreach (LineData line in area.Lines)
@@ -230,64 +230,64 @@ namespace ProjectDataExchangeConverter
                         foreach (DeviceInstanceData device in line.Devices.Concat(line.Segments.SelectMany(s => s.Devices)))
                         {
                             if (!string.IsNullOrEmpty(device.Id))
-                                dictionary.Add(device.Id, device);
+                                idToDevice.Add(device.Id, device);
                         }
                     }
                 }
                 foreach (DeviceInstanceData unassignedDevice in topologyData.UnassignedDevices)
                 {
                     if (!string.IsNullOrEmpty(unassignedDevice.Id))
-                        dictionary.Add(unassignedDevice.Id, unassignedDevice);
+                        idToDevice.Add(unassignedDevice.Id, unassignedDevice);
                 }
             }
             foreach (DataRow row in dataTable.Rows.Cast<DataRow>())
             {
-                string id = dataColumn1 != null ? PdeXmlDocument.ParseString(row[dataColumn1], true) : (string)null;
-                string str1 = dataColumn2 != null ? PdeXmlDocument.ParseString(row[dataColumn2], true) : (string)null;
-                string participantAddress = PdeXmlDocument.ParseString(dataColumn3 != null ? row[dataColumn3] : (object)null, true);
-                Tuple<byte?, byte?> tuple = string.IsNullOrEmpty(participantAddress) ? (Tuple<byte?, byte?>)null : PdeXmlDocument.ParseIndividualAddress(participantAddress);
-                byte b = (byte)PdeXmlDocument.ParseInt(dataColumn4 != null ? row[dataColumn4] : (object)null);
-                string str2 = dataColumn5 != null ? PdeXmlDocument.ParseString(row[dataColumn5], true) : (string)null;
-                string manufacturer = dataColumn6 != null ? PdeXmlDocument.ParseString(row[dataColumn6], true) : (string)null;
-                string orderNumber = dataColumn7 != null ? PdeXmlDocument.ParseString(row[dataColumn7], true) : (string)null;
-                string product = dataColumn8 != null ? PdeXmlDocument.ParseString(row[dataColumn8], true) : (string)null;
-                string application = dataColumn9 != null ? PdeXmlDocument.ParseString(row[dataColumn9], true) : (string)null;
-                string templateDeviceName = dataColumn10 != null ? PdeXmlDocument.ParseString(row[dataColumn10], true) : (string)null;
+                string id = deviceIdColumn != null ? ParseString(row[deviceIdColumn], true) : null;
+                string channelId = idColumn != null ? ParseString(row[idColumn], true) : null;
+                string participantAddress = ParseString(deviceAddressColumn != null ? row[deviceAddressColumn] : null, true);
+                Tuple<byte?, byte?> individualAddress = string.IsNullOrEmpty(participantAddress) ? null : ParseIndividualAddress(participantAddress);
+                byte lineSegmentNumber = (byte)ParseInt(deviceLineSegmentNumberColumn != null ? row[deviceLineSegmentNumberColumn] : null);
+                string deviceName = deviceNameColumn != null ? ParseString(row[deviceNameColumn], true) : null;
+                string manufacturer = manufacturerColumn != null ? ParseString(row[manufacturerColumn], true) : null;
+                string orderNumber = orderNumberColumn != null ? ParseString(row[orderNumberColumn], true) : null;
+                string product = productColumn != null ? ParseString(row[productColumn], true) : null;
+                string application = applicationProgramColumn != null ? ParseString(row[applicationProgramColumn], true) : null;
+                string templateDeviceName = templateDeviceNameColumn != null ? ParseString(row[templateDeviceNameColumn], true) : null;
                 // The channel name is read but not stored.
-                if (dataColumn11 != null)
-                    PdeXmlDocument.ParseString(row[dataColumn11], true);
-                string str3 = dataColumn12 != null ? PdeXmlDocument.ParseString(row[dataColumn12], true) : (string)null;
+                if (channelNameColumn != null)
+                    ParseString(row[channelNameColumn], true);
+                string groupAddresses = groupAddressesColumn != null ? ParseString(row[groupAddressesColumn], true) : null;
                 DeviceInstanceData deviceInstanceData = null;
 
                 // Locate device by Id attribute.
-                if (id == null || dictionary == null || !dictionary.TryGetValue(id, out deviceInstanceData))
+                if (id == null || idToDevice == null || !idToDevice.TryGetValue(id, out deviceInstanceData))
                 {
                     // Optionally attempt to use participant address.
-                    if (participantAddress != null && tuple != null && (tuple.Item1 != null && tuple.Item2 != null))
+                    if (participantAddress != null && individualAddress != null && individualAddress.Item1 != null && individualAddress.Item2 != null)
                     {
-                        byte item1 = (byte)((uint)tuple.Item1.Value >> 4);
-                        byte num2 = (byte)((int)tuple.Item1.Value & 15);
-                        AreaData area = topologyData.FindArea(item1);
+                        byte areaNumber = (byte)(individualAddress.Item1.Value >> 4);
+                        byte lineNumber = (byte)(individualAddress.Item1.Value & 15);
+                        AreaData area = topologyData.FindArea(areaNumber);
                         if (area == null)
                         {
-                            area = new AreaData(item1);
+                            area = new AreaData(areaNumber);
                             topologyData.AddArea(area);
                         }
-                        LineData line = area.FindLine(num2);
+                        LineData line = area.FindLine(lineNumber);
                         if (line == null)
                         {
-                            line = new LineData(num2, default(MediumTypeNumber), 0UL);
+                            line = new LineData(lineNumber, default(MediumTypeNumber), 0);
                             area.AddLine(line);
                         }
-                        if (b != (byte)0)
+                        if (lineSegmentNumber != 0)
                         {
-                            SegmentData segmentData = line.FindSegment(b);
+                            SegmentData segmentData = line.FindSegment(lineSegmentNumber);
                             if (segmentData == null)
                             {
-                                segmentData = new SegmentData(b, default(MediumTypeNumber), 0UL);
+                                segmentData = new SegmentData(lineSegmentNumber, default(MediumTypeNumber), 0);
                                 line.AddSegment(segmentData);
                             }
-                            deviceInstanceData = segmentData.FindDevice(tuple.Item2.Value);
+                            deviceInstanceData = segmentData.FindDevice(individualAddress.Item2.Value);
                             if (deviceInstanceData == null)
                             {
                                 // The manufacturer value is read first as a leading decimal
@@ -303,15 +303,15 @@ namespace ProjectDataExchangeConverter
                                         ++startIndex;
                                     if (startIndex > 0)
                                         manufacturerId = ushort.Parse(manufacturer.Substring(0, startIndex));
-                                    if ((int)manufacturerId == 0)
-                                        manufacturerId = (ushort)PdeXmlDocument.ParseManufacturer((object)manufacturer, 0, context.ManufacturerIdConverter);
+                                    if (manufacturerId == 0)
+                                        manufacturerId = (ushort)ParseManufacturer(manufacturer, 0, context.ManufacturerIdConverter);
                                 }
                                 // Product fields are set only when the device is created here. A
                                 // device that already exists, found by Id or by address, keeps its
                                 // own fields.
-                                deviceInstanceData = new DeviceInstanceData(tuple.Item2.Value)
+                                deviceInstanceData = new DeviceInstanceData(individualAddress.Item2.Value)
                                 {
-                                    Name = str2,
+                                    Name = deviceName,
                                     ManufacturerID = manufacturerId,
                                     OrderNumber = orderNumber,
                                     ProductName = product,
@@ -328,9 +328,9 @@ namespace ProjectDataExchangeConverter
                                     {
                                         templateDeviceData = new TemplateDeviceData
                                         {
-                                            Id = PdeXmlDocument.CreateLocalId(),
+                                            Id = CreateLocalId(),
                                             Name = templateDeviceName,
-                                            ManufacturerRefId = string.Format("M-{0:X4}", (object)manufacturerId),
+                                            ManufacturerRefId = string.Format("M-{0:X4}", manufacturerId),
                                         };
                                         project.AddTemplateDeviceData(templateDeviceData);
                                     }
@@ -344,7 +344,7 @@ namespace ProjectDataExchangeConverter
                         }
                         else
                         {
-                            deviceInstanceData = line.FindDevice(tuple.Item2.Value);
+                            deviceInstanceData = line.FindDevice(individualAddress.Item2.Value);
                             if (deviceInstanceData == null)
                             {
                                 ushort manufacturerId = 0;
@@ -355,12 +355,12 @@ namespace ProjectDataExchangeConverter
                                         ++startIndex;
                                     if (startIndex > 0)
                                         manufacturerId = ushort.Parse(manufacturer.Substring(0, startIndex));
-                                    if ((int)manufacturerId == 0)
-                                        manufacturerId = (ushort)PdeXmlDocument.ParseManufacturer((object)manufacturer, 0, context.ManufacturerIdConverter);
+                                    if (manufacturerId == 0)
+                                        manufacturerId = (ushort)ParseManufacturer(manufacturer, 0, context.ManufacturerIdConverter);
                                 }
-                                deviceInstanceData = new DeviceInstanceData(tuple.Item2.Value)
+                                deviceInstanceData = new DeviceInstanceData(individualAddress.Item2.Value)
                                 {
-                                    Name = str2,
+                                    Name = deviceName,
                                     ManufacturerID = manufacturerId,
                                     OrderNumber = orderNumber,
                                     ProductName = product,
@@ -375,9 +375,9 @@ namespace ProjectDataExchangeConverter
                                     {
                                         templateDeviceData = new TemplateDeviceData
                                         {
-                                            Id = PdeXmlDocument.CreateLocalId(),
+                                            Id = CreateLocalId(),
                                             Name = templateDeviceName,
-                                            ManufacturerRefId = string.Format("M-{0:X4}", (object)manufacturerId),
+                                            ManufacturerRefId = string.Format("M-{0:X4}", manufacturerId),
                                         };
                                         project.AddTemplateDeviceData(templateDeviceData);
                                     }
@@ -392,18 +392,18 @@ namespace ProjectDataExchangeConverter
 
                 // Group objects are added to every matched device, whether it was found or
                 // created, so one row per channel adds that channel's objects.
-                if (deviceInstanceData != null && !string.IsNullOrEmpty(str3))
+                if (deviceInstanceData != null && !string.IsNullOrEmpty(groupAddresses))
                 {
-                    foreach (Match match in PdeXmlDocument.DeviceGroupObjectRegex.Matches(str3))
+                    foreach (Match match in DeviceGroupObjectRegex.Matches(groupAddresses))
                     {
                         // The object number and its address list come from the named groups
                         // "number" and "addresses" of DeviceGroupObjectRegex. Convert.ToUInt32
                         // throws when the number is out of range.
                         uint number = Convert.ToUInt32(match.Groups["number"].Value);
-                        string[] strArray = match.Groups["addresses"].Value.Split(PdeXmlDocument.GroupAddressListSeparators, StringSplitOptions.RemoveEmptyEntries);
+                        string[] addressList = match.Groups["addresses"].Value.Split(GroupAddressListSeparators, StringSplitOptions.RemoveEmptyEntries);
 
-                        var cod = new ComObjectInstanceData();
-                        cod.Number = number;
+                        var comObjectInstance = new ComObjectInstanceData();
+                        comObjectInstance.Number = number;
                         // The first address of each object becomes the sending connector and every
                         // later one a receiving connector, so the order of the addresses in the
                         // cell matters.
@@ -411,42 +411,42 @@ namespace ProjectDataExchangeConverter
 
                         try
                         {
-                            foreach (ushort addr in strArray.Select(PdeXmlDocument.ParseGroupAddress))
+                            foreach (ushort addr in addressList.Select(ParseGroupAddress))
                             {
                                 // Group addresses are shared per installation by numeric value. An
                                 // existing entry is reused, and given a local Id if it has none,
                                 // so connectors always have a RefId.
-                                GroupAddressData groupAddressData = installationData.GroupAddresses.FirstOrDefault(a => (int)a.Address == addr);
+                                GroupAddressData groupAddressData = installationData.GroupAddresses.FirstOrDefault(a => a.Address == addr);
                                 if (groupAddressData == null)
                                 {
-                                    groupAddressData = new GroupAddressData(addr) { Id = PdeXmlDocument.CreateLocalId() };
+                                    groupAddressData = new GroupAddressData(addr) { Id = CreateLocalId() };
                                     installationData.AddGroupAddress(groupAddressData);
                                 }
                                 else if (groupAddressData.Id == null)
                                 {
-                                    groupAddressData.Id = PdeXmlDocument.CreateLocalId();
+                                    groupAddressData.Id = CreateLocalId();
                                 }
 
                                 if (isTransmit)
                                 {
-                                    cod.AddConnector(new Send() { GroupAddressRefId = groupAddressData.Id });
+                                    comObjectInstance.AddConnector(new Send() { GroupAddressRefId = groupAddressData.Id });
                                     isTransmit = false;
                                 }
                                 else
                                 {
-                                    cod.AddConnector(new Receive() { GroupAddressRefId = groupAddressData.Id });
+                                    comObjectInstance.AddConnector(new Receive() { GroupAddressRefId = groupAddressData.Id });
                                 }
                             }
                         }
                         catch (Exception ex)
                         {
-                            string errorMessage = string.Format(Properties.Resources.ConvertError_GroupAddress, str3);
+                            string errorMessage = string.Format(Properties.Resources.ConvertError_GroupAddress, groupAddresses);
                             throw new Exception("Channel.GroupAddresses " + errorMessage + Environment.NewLine + ex.Message);
                         }
 
                         // The object is added after all its connectors are built, so a failed list
                         // leaves no half-built object on the device.
-                        deviceInstanceData.AddComObjectInstanceRefData(cod);
+                        deviceInstanceData.AddComObjectInstanceRefData(comObjectInstance);
                     }
                 }
             }
@@ -463,67 +463,67 @@ namespace ProjectDataExchangeConverter
             DataTable dataTable;
             if ((dataTable = dataSet.Tables["Product"]) == null)
                 return;
-            DataColumn dataColumn1 = dataTable.Columns["Hardware2ProgramRefId"];
-            DataColumn dataColumn2 = dataTable.Columns["ProductRefId"];
-            DataColumn dataColumn3 = dataTable.Columns["ProductName"];
-            DataColumn dataColumn4 = dataTable.Columns["OrderNumber"];
-            DataColumn dataColumn5 = dataTable.Columns["ManufacturerRefId"];
-            DataColumn dataColumn6 = dataTable.Columns["ManufacturerId"];
-            DataColumn dataColumn7 = dataTable.Columns["ManufacturerName"];
-            DataColumn dataColumn8 = dataTable.Columns["ApplicationName"];
-            DataColumn dataColumn9 = dataTable.Columns["ApplicationNumber"];
-            DataColumn dataColumn10 = dataTable.Columns["ApplicationVersion"];
-            DataColumn dataColumn11 = dataTable.Columns["PeiProgramName"];
-            DataColumn dataColumn12 = dataTable.Columns["PeiProgramNumber"];
-            DataColumn dataColumn13 = dataTable.Columns["PeiProgramVersion"];
-            DataColumn dataColumn14 = dataTable.Columns["UsesPlugins"];
-            DataColumn dataColumn15 = dataTable.Columns["RequiresExternalSoftware"];
-            DataColumn dataColumn16 = dataTable.Columns["DeviceCounter"];
+            DataColumn hardware2ProgramRefIdColumn = dataTable.Columns["Hardware2ProgramRefId"];
+            DataColumn productRefIdColumn = dataTable.Columns["ProductRefId"];
+            DataColumn productNameColumn = dataTable.Columns["ProductName"];
+            DataColumn orderNumberColumn = dataTable.Columns["OrderNumber"];
+            DataColumn manufacturerRefIdColumn = dataTable.Columns["ManufacturerRefId"];
+            DataColumn manufacturerIdColumn = dataTable.Columns["ManufacturerId"];
+            DataColumn manufacturerNameColumn = dataTable.Columns["ManufacturerName"];
+            DataColumn applicationNameColumn = dataTable.Columns["ApplicationName"];
+            DataColumn applicationNumberColumn = dataTable.Columns["ApplicationNumber"];
+            DataColumn applicationVersionColumn = dataTable.Columns["ApplicationVersion"];
+            DataColumn peiProgramNameColumn = dataTable.Columns["PeiProgramName"];
+            DataColumn peiProgramNumberColumn = dataTable.Columns["PeiProgramNumber"];
+            DataColumn peiProgramVersionColumn = dataTable.Columns["PeiProgramVersion"];
+            DataColumn usesPluginsColumn = dataTable.Columns["UsesPlugins"];
+            DataColumn requiresExternalSoftwareColumn = dataTable.Columns["RequiresExternalSoftware"];
+            DataColumn deviceCounterColumn = dataTable.Columns["DeviceCounter"];
             foreach (DataRow row in dataTable.Rows.Cast<DataRow>())
             {
-                string str1 = dataColumn1 != null ? PdeXmlDocument.ParseString(row[dataColumn1], true) : (string)null;
-                string refProductId = dataColumn2 != null ? PdeXmlDocument.ParseString(row[dataColumn2], true) : (string)null;
-                string refProductName = dataColumn3 != null ? PdeXmlDocument.ParseString(row[dataColumn3], true) : (string)null;
-                string str2 = dataColumn4 != null ? PdeXmlDocument.ParseString(row[dataColumn4], true) : (string)null;
-                string str3 = dataColumn5 != null ? PdeXmlDocument.ParseString(row[dataColumn5], true) : (string)null;
-                int num1 = PdeXmlDocument.ParseInt(dataColumn6 != null ? row[dataColumn6] : (object)null);
-                string refManufacturerName = dataColumn7 != null ? PdeXmlDocument.ParseString(row[dataColumn7], true) : (string)null;
-                string refApplicationName = dataColumn8 != null ? PdeXmlDocument.ParseString(row[dataColumn8], true) : (string)null;
-                string refApplicationNumber = dataColumn9 != null ? PdeXmlDocument.ParseString(row[dataColumn9], true) : (string)null;
-                string refApplicationVersion = dataColumn10 != null ? PdeXmlDocument.ParseString(row[dataColumn10], true) : (string)null;
-                string refApplication2Name = dataColumn11 != null ? PdeXmlDocument.ParseString(row[dataColumn11], true) : (string)null;
-                string refApplication2Number = dataColumn12 != null ? PdeXmlDocument.ParseString(row[dataColumn12], true) : (string)null;
-                string refApplication2Version = dataColumn13 != null ? PdeXmlDocument.ParseString(row[dataColumn13], true) : (string)null;
-                bool? nullable1 = dataColumn14 != null ? PdeXmlDocument.ParseNullableBoolean(row[dataColumn14]) : new bool?();
-                bool? nullable2 = dataColumn15 != null ? PdeXmlDocument.ParseNullableBoolean(row[dataColumn15]) : new bool?();
-                int num2 = PdeXmlDocument.ParseInt(dataColumn16 != null ? row[dataColumn16] : (object)null);
+                string hardware2ProgramRefId = hardware2ProgramRefIdColumn != null ? ParseString(row[hardware2ProgramRefIdColumn], true) : null;
+                string refProductId = productRefIdColumn != null ? ParseString(row[productRefIdColumn], true) : null;
+                string refProductName = productNameColumn != null ? ParseString(row[productNameColumn], true) : null;
+                string orderNumber = orderNumberColumn != null ? ParseString(row[orderNumberColumn], true) : null;
+                string manufacturerRefId = manufacturerRefIdColumn != null ? ParseString(row[manufacturerRefIdColumn], true) : null;
+                int manufacturerId = ParseInt(manufacturerIdColumn != null ? row[manufacturerIdColumn] : null);
+                string refManufacturerName = manufacturerNameColumn != null ? ParseString(row[manufacturerNameColumn], true) : null;
+                string refApplicationName = applicationNameColumn != null ? ParseString(row[applicationNameColumn], true) : null;
+                string refApplicationNumber = applicationNumberColumn != null ? ParseString(row[applicationNumberColumn], true) : null;
+                string refApplicationVersion = applicationVersionColumn != null ? ParseString(row[applicationVersionColumn], true) : null;
+                string refApplication2Name = peiProgramNameColumn != null ? ParseString(row[peiProgramNameColumn], true) : null;
+                string refApplication2Number = peiProgramNumberColumn != null ? ParseString(row[peiProgramNumberColumn], true) : null;
+                string refApplication2Version = peiProgramVersionColumn != null ? ParseString(row[peiProgramVersionColumn], true) : null;
+                bool? usesPlugins = usesPluginsColumn != null ? ParseNullableBoolean(row[usesPluginsColumn]) : null;
+                bool? requiresExternalSoftware = requiresExternalSoftwareColumn != null ? ParseNullableBoolean(row[requiresExternalSoftwareColumn]) : null;
+                int deviceCounter = ParseInt(deviceCounterColumn != null ? row[deviceCounterColumn] : null);
                 // The manufacturer name is derived only when missing. The Id column counts first;
                 // when it is 0 or missing, the hex part after the two-character prefix of the
                 // reference is used, e.g. "M-0083" gives 0x83 = 131.
                 if (string.IsNullOrEmpty(refManufacturerName))
                 {
                     ushort result;
-                    if (!string.IsNullOrEmpty(str3) && num1 == 0 && ushort.TryParse(str3.Substring(2), NumberStyles.HexNumber, (IFormatProvider)CultureInfo.InvariantCulture, out result))
-                        num1 = (int)result;
-                    if (num1 != 0)
-                        refManufacturerName = PdeXmlDocument.ParseManufacturer(string.Format("{0}", (object)num1), context.ManufacturerIdConverter);
+                    if (!string.IsNullOrEmpty(manufacturerRefId) && manufacturerId == 0 && ushort.TryParse(manufacturerRefId.Substring(2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out result))
+                        manufacturerId = result;
+                    if (manufacturerId != 0)
+                        refManufacturerName = ParseManufacturer(string.Format("{0}", manufacturerId), context.ManufacturerIdConverter);
                 }
                 // The opposite way: with no Id but a name, the Id is resolved from the name
                 // through the converter.
-                if (num1 == 0 && !string.IsNullOrEmpty(refManufacturerName))
-                    num1 = (int)(ushort)PdeXmlDocument.ParseManufacturer((object)refManufacturerName, 0, context.ManufacturerIdConverter);
+                if (manufacturerId == 0 && !string.IsNullOrEmpty(refManufacturerName))
+                    manufacturerId = (ushort)ParseManufacturer(refManufacturerName, 0, context.ManufacturerIdConverter);
                 // A missing reference is rebuilt from the Id, e.g. 131 gives "M-0083", so
                 // reference and Id agree.
-                if (string.IsNullOrEmpty(str3) && num1 != 0)
-                    str3 = string.Format("M-{0:X4}", (object)num1);
+                if (string.IsNullOrEmpty(manufacturerRefId) && manufacturerId != 0)
+                    manufacturerRefId = string.Format("M-{0:X4}", manufacturerId);
                 var productData = new ProductData()
                 {
-                    Hardware2ProgramRefId = str1,
+                    Hardware2ProgramRefId = hardware2ProgramRefId,
                     ProductRefId = refProductId,
                     ProductName = refProductName,
-                    OrderNumber = str2,
-                    ManufacturerRefId = str3,
-                    ManufacturerId = (ushort)num1,
+                    OrderNumber = orderNumber,
+                    ManufacturerRefId = manufacturerRefId,
+                    ManufacturerId = (ushort)manufacturerId,
                     ManufacturerName = refManufacturerName,
                     ApplicationName = refApplicationName,
                     ApplicationProgramNumber = refApplicationNumber,
@@ -531,9 +531,9 @@ namespace ProjectDataExchangeConverter
                     ApplicationProgram2Name = refApplication2Name,
                     ApplicationProgram2Number = refApplication2Number,
                     ApplicationProgram2Version = refApplication2Version,
-                    UsesPlugins = nullable1.GetValueOrDefault(),
-                    RequiresExternalSoftware = nullable2.GetValueOrDefault(),
-                    DeviceCounter = (ushort)num2,
+                    UsesPlugins = usesPlugins.GetValueOrDefault(),
+                    RequiresExternalSoftware = requiresExternalSoftware.GetValueOrDefault(),
+                    DeviceCounter = (ushort)deviceCounter,
                 };
 
                 // Every row adds a product. Rows are not merged by reference Id.
@@ -548,12 +548,12 @@ namespace ProjectDataExchangeConverter
         internal static bool? ParseNullableBoolean(object value)
         {
             if (value == null)
-                return new bool?();
+                return null;
             if (value is DBNull)
-                return new bool?();
-            if (value is string && (string)value == "")
-                return new bool?();
-            return new bool?(PdeXmlDocument.ParseBoolean(value, false));
+                return null;
+            if (value is string str && str == "")
+                return null;
+            return ParseBoolean(value, false);
         }
 
         internal static bool ParseBoolean(object value, bool @default = false)
@@ -562,18 +562,17 @@ namespace ProjectDataExchangeConverter
                 return @default;
             if (value is DBNull)
                 return @default;
-            if (value is bool)
-                return (bool)value;
-            string str = value as string;
-            if (str != null)
+            if (value is bool boolValue)
+                return boolValue;
+            if (value is string str)
             {
                 if (str == "")
                     return @default;
                 // Accepted words are compared without regard to case; "-" means false and "x"
                 // means true, as in checkbox columns.
-                if (str == "0" || str.Equals("falsch", StringComparison.OrdinalIgnoreCase) || (str.Equals("no", StringComparison.OrdinalIgnoreCase) || str.Equals("nein", StringComparison.OrdinalIgnoreCase)) || str.Equals("-", StringComparison.OrdinalIgnoreCase))
+                if (str == "0" || str.Equals("falsch", StringComparison.OrdinalIgnoreCase) || str.Equals("no", StringComparison.OrdinalIgnoreCase) || str.Equals("nein", StringComparison.OrdinalIgnoreCase) || str.Equals("-", StringComparison.OrdinalIgnoreCase))
                     return false;
-                if (str == "1" || str.Equals("wahr", StringComparison.OrdinalIgnoreCase) || (str.Equals("yes", StringComparison.OrdinalIgnoreCase) || str.Equals("ja", StringComparison.OrdinalIgnoreCase)) || str.Equals("x", StringComparison.OrdinalIgnoreCase))
+                if (str == "1" || str.Equals("wahr", StringComparison.OrdinalIgnoreCase) || str.Equals("yes", StringComparison.OrdinalIgnoreCase) || str.Equals("ja", StringComparison.OrdinalIgnoreCase) || str.Equals("x", StringComparison.OrdinalIgnoreCase))
                     return true;
             }
             // Any other value falls through to Convert.ToBoolean, which accepts "True"/"False" and
@@ -584,22 +583,21 @@ namespace ProjectDataExchangeConverter
         internal static int? ParseNullableInt(object value)
         {
             if (value == null)
-                return new int?();
+                return null;
             if (value is DBNull)
-                return new int?();
-            if (value is int)
-                return new int?((int)value);
-            string str = value as string;
-            if (str != null)
+                return null;
+            if (value is int intValue)
+                return intValue;
+            if (value is string str)
             {
                 if (str == "")
-                    return new int?();
+                    return null;
                 if (char.IsDigit(str[0]))
-                    return new int?(Convert.ToInt32(str));
+                    return Convert.ToInt32(str);
                 // A number after spaces or with a sign is read as a number, other text by its length.
-                return new int?(int.TryParse(str.Trim(), out int number) ? number : str.Trim().Length);
+                return int.TryParse(str.Trim(), out int number) ? number : str.Trim().Length;
             }
-            return new int?(Convert.ToInt32(value));
+            return Convert.ToInt32(value);
         }
 
         internal static int ParseInt(object value, int @default = 0)
@@ -608,10 +606,9 @@ namespace ProjectDataExchangeConverter
                 return @default;
             if (value is DBNull)
                 return @default;
-            if (value is int)
-                return (int)value;
-            string str = value as string;
-            if (str != null)
+            if (value is int intValue)
+                return intValue;
+            if (value is string str)
             {
                 if (str == "")
                     return @default;
@@ -630,14 +627,13 @@ namespace ProjectDataExchangeConverter
         private static string ParseString(object value, bool emptyAsNull)
         {
             if (value == null)
-                return (string)null;
+                return null;
             if (value is DBNull)
-                return (string)null;
-            if (value is string)
+                return null;
+            if (value is string str)
             {
-                string str = (string)value;
                 if (str == "" && emptyAsNull)
-                    return (string)null;
+                    return null;
                 return str.TrimEnd(' ');
             }
             return value.ToString().TrimEnd(' ');
@@ -650,11 +646,10 @@ namespace ProjectDataExchangeConverter
             if (value is DBNull)
                 return @default;
             // A value already of type T is returned unchanged.
-            if (value is T)
-                return (T)value;
-            if (value is string)
+            if (value is T typedValue)
+                return typedValue;
+            if (value is string name)
             {
-                string name = (string)value;
                 if (name == "")
                     return @default;
                 // The converter maps external text to enum member names before Enum.Parse, which
@@ -665,7 +660,7 @@ namespace ProjectDataExchangeConverter
             }
             // Non-string values of another type are rejected, and the message lists the allowed
             // names.
-            throw new FormatException(string.Format(Properties.Resources.ConvertError_Enum, value, (object)typeof(T).Name, (object)string.Join(", ", Enum.GetNames(typeof(T)))));
+            throw new FormatException(string.Format(Properties.Resources.ConvertError_Enum, value, typeof(T).Name, string.Join(", ", Enum.GetNames(typeof(T)))));
         }
 
         /// <summary>
@@ -675,12 +670,12 @@ namespace ProjectDataExchangeConverter
         /// </summary>
         private static ushort ParseGroupRangeAddress(string data)
         {
-            string[] strArray = data.Split(PdeXmlDocument.GroupAddressSeparators, StringSplitOptions.RemoveEmptyEntries);
-            if (strArray.Length == 2)
-                return (ushort)((int)Convert.ToUInt16(strArray[0]) << 11 | (int)Convert.ToUInt16(strArray[1]) << 8);
-            if (strArray.Length == 1)
-                return (ushort)((int)Convert.ToUInt16(strArray[0]) << 11);
-            throw new FormatException(string.Format(Properties.Resources.ConvertError_GroupRange, (object)data));
+            string[] parts = data.Split(GroupAddressSeparators, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length == 2)
+                return (ushort)(Convert.ToUInt16(parts[0]) << 11 | Convert.ToUInt16(parts[1]) << 8);
+            if (parts.Length == 1)
+                return (ushort)(Convert.ToUInt16(parts[0]) << 11);
+            throw new FormatException(string.Format(Properties.Resources.ConvertError_GroupRange, data));
         }
 
         /// <summary>
@@ -689,10 +684,10 @@ namespace ProjectDataExchangeConverter
         /// </summary>
         private static Tuple<ushort, ushort> ParseFreeGroupRange(string data)
         {
-            string[] strArray = data.Split('-');
-            if (strArray.Length == 2)
-                return Tuple.Create<ushort, ushort>(Convert.ToUInt16(strArray[0]), Convert.ToUInt16(strArray[1]));
-            throw new FormatException(string.Format(Properties.Resources.ConvertError_GroupRange, (object)data));
+            string[] parts = data.Split('-');
+            if (parts.Length == 2)
+                return Tuple.Create(Convert.ToUInt16(parts[0]), Convert.ToUInt16(parts[1]));
+            throw new FormatException(string.Format(Properties.Resources.ConvertError_GroupRange, data));
         }
     }
 }
