@@ -347,13 +347,13 @@ namespace ProjectDataExchangeConverter
                     {
                         foreach (XElement translationUnit in language.Elements(ns + "TranslationUnit"))
                         {
-                            foreach (XElement translationUnitEelement in translationUnit.Elements(ns + "TranslationElement"))
+                            foreach (XElement translationUnitElement in translationUnit.Elements(ns + "TranslationElement"))
                             {
-                                string id = (string)translationUnitEelement.Attribute("RefId");
+                                string id = (string)translationUnitElement.Attribute("RefId");
                                 if (converter._internalToExternal.ContainsKey(id))
                                 {
                                     // Great! Also have a translation of this datapointType...
-                                    foreach (XElement translation in translationUnitEelement.Elements(ns + "Translation"))
+                                    foreach (XElement translation in translationUnitElement.Elements(ns + "Translation"))
                                     {
                                         if ((string)translation.Attribute("AttributeName") == "Text")
                                         {
@@ -504,7 +504,7 @@ namespace ProjectDataExchangeConverter
                 {
                     var cost = (source2[j - 1] == source1[i - 1]) ? 0 : 1;
 
-                    matrix[i, j] = (int)System.Math.Min(
+                    matrix[i, j] = System.Math.Min(
                         System.Math.Min(matrix[i - 1, j] + 1, matrix[i, j - 1] + 1),
                         matrix[i - 1, j - 1] + cost);
                 }

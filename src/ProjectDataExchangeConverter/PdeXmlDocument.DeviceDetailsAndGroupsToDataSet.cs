@@ -115,7 +115,7 @@ namespace ProjectDataExchangeConverter
         /// Example: "Light Kitchen left" and "Light Kitchen right" give "Light Kitchen". On a tie
         /// in length, the first phrase the set yields wins. The list must hold at least one string.
         /// </summary>
-        private static string GetLongestCommonPhrase(System.Collections.Generic.IList<string> strings)
+        private static string GetLongestCommonPhrase(IList<string> strings)
         {
             HashSet<string> phrases = new HashSet<string>(GetPhrases(strings[0]));
             foreach (string str in strings.Skip(1))
@@ -249,13 +249,13 @@ namespace ProjectDataExchangeConverter
             // as in two installations, the first one's name is kept.
             if (GroupAddressStyle == GroupAddressStyle.ThreeLevel || GroupAddressStyle == GroupAddressStyle.Undefined)
             {
-                DataTable tmpDt = result.Tables["GroupRange"];
-                var groupNameColumn = tmpDt.Columns["Name"];
-                var groupAdddressColumn = tmpDt.Columns["Address"];
-                foreach(var row in tmpDt.Rows.Cast<DataRow>())
+                DataTable groupRangeTable = result.Tables["GroupRange"];
+                var groupNameColumn = groupRangeTable.Columns["Name"];
+                var groupAddressColumn = groupRangeTable.Columns["Address"];
+                foreach(var row in groupRangeTable.Rows.Cast<DataRow>())
                 {
                     string name = groupNameColumn != null? ParseString(row[groupNameColumn], true) : null;
-                    string address = groupAdddressColumn != null? ParseString(row[groupAdddressColumn], true) : null;
+                    string address = groupAddressColumn != null? ParseString(row[groupAddressColumn], true) : null;
                     if (!String.IsNullOrEmpty(name) && !String.IsNullOrEmpty(address) && !groupAddressToName.ContainsKey(address))
                     {
                         groupAddressToName.Add(address, name);

@@ -92,7 +92,7 @@ namespace ProjectDataExchangeConverter
         string tradePath = tradePathCol != null ? ParseString( row[ tradePathCol ], emptyAsNull: true ) : null;
         string commentText = commentCol != null ? ParseString( row[ commentCol ], emptyAsNull: true ) : null;
         string description = descriptionCol != null ? ParseString( row[ descriptionCol ], emptyAsNull: true ) : null;
-        CompletionStatus compStatus = (CompletionStatus)ParseEnum( compStatusCol != null ? row[ compStatusCol ] : null,
+        CompletionStatus compStatus = ParseEnum( compStatusCol != null ? row[ compStatusCol ] : null,
           CompletionStatus.Undefined, context.CompletionStatusTextConverter );
         string serialNumberText = serialNumberCol != null ? ParseString( row[ serialNumberCol ], emptyAsNull: true ) : null;
         string manufacturer = manufCol != null ? ParseString( row[ manufCol ], emptyAsNull: true ) : null;

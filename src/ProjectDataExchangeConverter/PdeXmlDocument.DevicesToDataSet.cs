@@ -178,14 +178,14 @@ namespace ProjectDataExchangeConverter
 
 		private void AddProjectInformationToDataSet(TransformToDataSetContext context, DataSet result)
 		{
-			var pi = Data.ProjectInformation;
-			if (pi != null)
+			var projectInformation = Data.ProjectInformation;
+			if (projectInformation != null)
 			{
 				result.Tables["ProjectInformation"].Rows.Add(new object[] {
-					pi.ProjectGuid,
-					pi.GroupAddressStyle,
-					pi.Name,
-					pi.ProjectId,
+					projectInformation.ProjectGuid,
+					projectInformation.GroupAddressStyle,
+					projectInformation.Name,
+					projectInformation.ProjectId,
 				});
 			}
 		}
@@ -219,7 +219,7 @@ namespace ProjectDataExchangeConverter
 		/// </summary>
 		private static object NullableBoolToDbValue(bool? value)
 		{
-			return value.HasValue ? (object)value.Value : (object)System.DBNull.Value;
+			return value.HasValue ? (object)value.Value : DBNull.Value;
 		}
 		/// <summary>
 		/// The order of the row values must match the column order of the Device table built in
@@ -246,10 +246,10 @@ namespace ProjectDataExchangeConverter
 				device.FormatIndividualAddress(),
 				device.Segment?.Number,
 				device.Name,
-				device.BuildingPart != null ? (object)device.BuildingPart.Id : System.DBNull.Value,
+				device.BuildingPart != null ? (object)device.BuildingPart.Id : DBNull.Value,
 				device.BuildingPart != null ? device.BuildingPart.Name : "",
 				device.BuildingPart != null ? device.BuildingPart.FullText : "",
-				device.Trade != null ? (object)device.Trade.Id : System.DBNull.Value,
+				device.Trade != null ? (object)device.Trade.Id : DBNull.Value,
 				device.Trade != null ? device.Trade.Name : "",
 				device.Trade != null ? device.Trade.FullText : "",
 				device.Comment,
@@ -274,9 +274,9 @@ namespace ProjectDataExchangeConverter
 					$"[{o.Number}]={string.Join(" ", o.Connectors.Select(a => a.GroupAddressData?.Format(GroupAddressStyle, true)))}"
 				)),
 
-				device.UsesPlugins ? (object)true : (object)DBNull.Value,
+				device.UsesPlugins ? (object)true : DBNull.Value,
 
-				device.RequiresExternalSoftware ? (object)true: (object)DBNull.Value,
+				device.RequiresExternalSoftware ? (object)true : DBNull.Value,
 				templateDevice != null ? templateDevice.Hardware2ProgramRefId : device.Hardware2ProgramRefId,
 				templateDevice?.ProductRefId,
 

@@ -57,24 +57,24 @@ namespace ProjectDataExchangeConverter
 				installation.TopologyData = topology;
 			}
 
-			Dictionary<string, DeviceInstanceData> dict = null;
+			Dictionary<string, DeviceInstanceData> idToDevice = null;
 			if (deviceIdColumn != null)
 			{
-				dict = new Dictionary<string, DeviceInstanceData>();
+				idToDevice = new Dictionary<string, DeviceInstanceData>();
                 // Ids are gathered from line devices, segment devices and unassigned devices.
                 // Dictionary.Add throws if the same id appears twice, so ids must be unique across
                 // the whole topology.
                 foreach (AreaData area in topology.Areas)
                     foreach (LineData line in area.Lines)
-                        foreach (DeviceInstanceData di in line.Devices.Concat(line.Segments.SelectMany((SegmentData s) => s.Devices)))
+                        foreach (DeviceInstanceData device in line.Devices.Concat(line.Segments.SelectMany(s => s.Devices)))
 						{
-                            if (!string.IsNullOrEmpty(di.Id))
-                                dict.Add(di.Id, di);
+                            if (!string.IsNullOrEmpty(device.Id))
+                                idToDevice.Add(device.Id, device);
 						}
-                foreach (DeviceInstanceData uDev in topology.UnassignedDevices)
+                foreach (DeviceInstanceData unassignedDevice in topology.UnassignedDevices)
 				{
-                    if (!string.IsNullOrEmpty(uDev.Id))
-                        dict.Add(uDev.Id, uDev);
+                    if (!string.IsNullOrEmpty(unassignedDevice.Id))
+                        idToDevice.Add(unassignedDevice.Id, unassignedDevice);
 				}
 			}
 
@@ -86,11 +86,11 @@ namespace ProjectDataExchangeConverter
                 string mapInstanceId = deviceIdColumn != null ? ParseString(row[deviceIdColumn], true) : null;
 
                 // Legacy support
-                string ia = ParseString(deviceAddressColumn != null ? row[deviceAddressColumn] : null, true);
-                Tuple<byte?, byte?> individualAddress = string.IsNullOrEmpty(ia) ? null : ParseIndividualAddress(ia);
+                string deviceAddress = ParseString(deviceAddressColumn != null ? row[deviceAddressColumn] : null, true);
+                Tuple<byte?, byte?> individualAddress = string.IsNullOrEmpty(deviceAddress) ? null : ParseIndividualAddress(deviceAddress);
                 // The segment number defaults to 0, which means no segment. The byte cast keeps
                 // only the low eight bits of larger values.
-                byte dsn = (byte)ParseInt(deviceLineSegmentNumberColumn != null ? row[deviceLineSegmentNumberColumn] : null, 0);
+                byte lineSegmentNumber = (byte)ParseInt(deviceLineSegmentNumberColumn != null ? row[deviceLineSegmentNumberColumn] : null, 0);
                 string deviceName = deviceNameColumn != null ? ParseString(row[deviceNameColumn], true) : null; // Legacy support
                 string refId = refIdColumn != null ? ParseString(row[refIdColumn], true) : null;
                 string applProgIndex = applProgIndexColumn != null ? ParseString(row[applProgIndexColumn], true) : null;
@@ -103,7 +103,7 @@ namespace ProjectDataExchangeConverter
                 // The lookup by device id is tried first. The individual address is used only when
                 // there is no id column, the row has no id, or the id is not found. If neither
                 // resolves a device, the row is skipped silently.
-                if (mapInstanceId == null || dict == null || !dict.TryGetValue(mapInstanceId, out device))
+                if (mapInstanceId == null || idToDevice == null || !idToDevice.TryGetValue(mapInstanceId, out device))
 				{
                     if (individualAddress != null && individualAddress.Item1.HasValue && individualAddress.Item2.HasValue)
 					{
@@ -113,45 +113,45 @@ namespace ProjectDataExchangeConverter
                         byte areaNumber = (byte)((individualAddress.Item1 >> 4) & 0xF);
                         byte lineNumber = (byte)(individualAddress.Item1 & 0xF);
 
-						AreaData a = topology.FindArea(areaNumber);
-						if (a == null)
+						AreaData area = topology.FindArea(areaNumber);
+						if (area == null)
 						{
-							a = new AreaData(areaNumber);
-							topology.AddArea(a);
+							area = new AreaData(areaNumber);
+							topology.AddArea(area);
 						}
 
-						LineData l = a.FindLine(lineNumber);
-						if (l == null)
+						LineData line = area.FindLine(lineNumber);
+						if (line == null)
 						{
-                            l = new LineData(lineNumber, MediumTypeNumber.Unknown, 0);
-							a.AddLine(l);
+                            line = new LineData(lineNumber, MediumTypeNumber.Unknown, 0);
+							area.AddLine(line);
 						}
 
 						// A segment number of 0 means the device sits directly on the line. Any
 						// other number places it in that segment, which is created if missing.
-						if (dsn != 0)
+						if (lineSegmentNumber != 0)
 						{
-							SegmentData s = l.FindSegment(dsn);
-							if (s == null)
+							SegmentData segment = line.FindSegment(lineSegmentNumber);
+							if (segment == null)
 							{
-                                s = new SegmentData(dsn, MediumTypeNumber.Unknown, 0);
-                                l.AddSegment(s);
+                                segment = new SegmentData(lineSegmentNumber, MediumTypeNumber.Unknown, 0);
+                                line.AddSegment(segment);
                             }
 
-                            device = s.FindDevice(individualAddress.Item2.Value);
+                            device = segment.FindDevice(individualAddress.Item2.Value);
 							if (device == null)
 							{
                                 device = new DeviceInstanceData(individualAddress.Item2.Value);
-								s.AddDevice(device);
+								segment.AddDevice(device);
 							}
 						}
 						else
 						{
-                            device = l.FindDevice(individualAddress.Item2.Value);
+                            device = line.FindDevice(individualAddress.Item2.Value);
 							if (device == null)
 							{
                                 device = new DeviceInstanceData(individualAddress.Item2.Value);
-								l.AddDevice(device);
+								line.AddDevice(device);
 							}
 						}
 					}
@@ -163,7 +163,7 @@ namespace ProjectDataExchangeConverter
                     string moduleInstanceId = Utils.GetModuleInstanceIdFromParameterRefId(refId);
                     if (moduleInstanceId != null)
                     {
-                        ModuleInstanceData moduleInstance = device.ModuleInstances.FirstOrDefault((ModuleInstanceData m) => m.Id == moduleInstanceId);
+                        ModuleInstanceData moduleInstance = device.ModuleInstances.FirstOrDefault(m => m.Id == moduleInstanceId);
                         if (moduleInstance == null)
                         {
                             moduleInstance = new ModuleInstanceData() { Id = moduleInstanceId };
@@ -172,7 +172,7 @@ namespace ProjectDataExchangeConverter
 
                         // Parameters are matched by reference id, so a duplicate row is ignored
                         // rather than overwriting the first value.
-                        ParameterInstanceData parameterInstance = moduleInstance.ParameterInstances.FirstOrDefault((ParameterInstanceData a) => a.ParameterRefId == refId);
+                        ParameterInstanceData parameterInstance = moduleInstance.ParameterInstances.FirstOrDefault(a => a.ParameterRefId == refId);
                         if (parameterInstance == null)
                         {
                             parameterInstance = new ParameterInstanceData()
@@ -190,7 +190,7 @@ namespace ProjectDataExchangeConverter
                     }
                     else
                     {
-                        ParameterInstanceData parameterInstance = device.ParameterInstances.FirstOrDefault((ParameterInstanceData a) => a.ParameterRefId == refId);
+                        ParameterInstanceData parameterInstance = device.ParameterInstances.FirstOrDefault(a => a.ParameterRefId == refId);
                         if (parameterInstance == null)
                         {
                             parameterInstance = new ParameterInstanceData()
@@ -259,21 +259,21 @@ namespace ProjectDataExchangeConverter
                 installation.TopologyData = topology;
             }
 
-            Dictionary<string, DeviceInstanceData> dict = null;
+            Dictionary<string, DeviceInstanceData> idToDevice = null;
             if (deviceIdColumn != null)
             {
-                dict = new Dictionary<string, DeviceInstanceData>();
+                idToDevice = new Dictionary<string, DeviceInstanceData>();
                 foreach (AreaData area in topology.Areas)
                     foreach (LineData line in area.Lines)
-                        foreach (DeviceInstanceData di in line.Devices.Concat(line.Segments.SelectMany((SegmentData s) => s.Devices)))
+                        foreach (DeviceInstanceData device in line.Devices.Concat(line.Segments.SelectMany(s => s.Devices)))
                         {
-                            if (!string.IsNullOrEmpty(di.Id))
-                                dict.Add(di.Id, di);
+                            if (!string.IsNullOrEmpty(device.Id))
+                                idToDevice.Add(device.Id, device);
                         }
-                foreach (DeviceInstanceData uDev in topology.UnassignedDevices)
+                foreach (DeviceInstanceData unassignedDevice in topology.UnassignedDevices)
                 {
-                    if (!string.IsNullOrEmpty(uDev.Id))
-                        dict.Add(uDev.Id, uDev);
+                    if (!string.IsNullOrEmpty(unassignedDevice.Id))
+                        idToDevice.Add(unassignedDevice.Id, unassignedDevice);
                 }
             }
 
@@ -284,9 +284,9 @@ namespace ProjectDataExchangeConverter
                 string comObjectRefId = comObjectRefIdColumn != null ? ParseString(row[comObjectRefIdColumn], true) : null;
 
                 // Legacy support
-                string ia = ParseString(deviceAddressColumn != null ? row[deviceAddressColumn] : null, true);
-                Tuple<byte?, byte?> individualAddress = string.IsNullOrEmpty(ia) ? null : ParseIndividualAddress(ia);
-                byte dsn = (byte)ParseInt(deviceLineSegmentNumberColumn != null ? row[deviceLineSegmentNumberColumn] : null, 0);
+                string deviceAddress = ParseString(deviceAddressColumn != null ? row[deviceAddressColumn] : null, true);
+                Tuple<byte?, byte?> individualAddress = string.IsNullOrEmpty(deviceAddress) ? null : ParseIndividualAddress(deviceAddress);
+                byte lineSegmentNumber = (byte)ParseInt(deviceLineSegmentNumberColumn != null ? row[deviceLineSegmentNumberColumn] : null, 0);
                 string channelName = channelNameColumn != null ? ParseString(row[channelNameColumn], true) : null;
                 // A Number of -1 marks it as missing, which triggers the legacy derivation from
                 // the reference id below.
@@ -347,50 +347,50 @@ namespace ProjectDataExchangeConverter
                 }
 
                 DeviceInstanceData device = null;
-                if (mapInstanceId == null || dict == null || !dict.TryGetValue(mapInstanceId, out device))
+                if (mapInstanceId == null || idToDevice == null || !idToDevice.TryGetValue(mapInstanceId, out device))
                 {
                     if (individualAddress != null && individualAddress.Item1.HasValue && individualAddress.Item2.HasValue)
                     {
                         byte areaNumber = (byte)((individualAddress.Item1 >> 4) & 0xF);
                         byte lineNumber = (byte)(individualAddress.Item1 & 0xF);
 
-                        AreaData a = topology.FindArea(areaNumber);
-                        if (a == null)
+                        AreaData area = topology.FindArea(areaNumber);
+                        if (area == null)
                         {
-                            a = new AreaData(areaNumber);
-                            topology.AddArea(a);
+                            area = new AreaData(areaNumber);
+                            topology.AddArea(area);
                         }
 
-                        LineData l = a.FindLine(lineNumber);
-                        if (l == null)
+                        LineData line = area.FindLine(lineNumber);
+                        if (line == null)
                         {
-                            l = new LineData(lineNumber, MediumTypeNumber.Unknown, 0);
-                            a.AddLine(l);
+                            line = new LineData(lineNumber, MediumTypeNumber.Unknown, 0);
+                            area.AddLine(line);
                         }
 
-                        if (dsn != 0)
+                        if (lineSegmentNumber != 0)
                         {
-                            SegmentData s = l.FindSegment(dsn);
-                            if (s == null)
+                            SegmentData segment = line.FindSegment(lineSegmentNumber);
+                            if (segment == null)
                             {
-                                s = new SegmentData(dsn, MediumTypeNumber.Unknown, 0);
-                                l.AddSegment(s);
+                                segment = new SegmentData(lineSegmentNumber, MediumTypeNumber.Unknown, 0);
+                                line.AddSegment(segment);
                             }
 
-                            device = s.FindDevice(individualAddress.Item2.Value);
+                            device = segment.FindDevice(individualAddress.Item2.Value);
                             if (device == null)
                             {
                                 device = new DeviceInstanceData(individualAddress.Item2.Value);
-                                s.AddDevice(device);
+                                segment.AddDevice(device);
                             }
                         }
                         else
                         {
-                            device = l.FindDevice(individualAddress.Item2.Value);
+                            device = line.FindDevice(individualAddress.Item2.Value);
                             if (device == null)
                             {
                                 device = new DeviceInstanceData(individualAddress.Item2.Value);
-                                l.AddDevice(device);
+                                line.AddDevice(device);
                             }
                         }
                     }
@@ -403,7 +403,7 @@ namespace ProjectDataExchangeConverter
                     ComObjectInstanceData comObjectInstance = null;
                     if (moduleInstanceId != null)
                     {
-                        ModuleInstanceData moduleInstance = device.ModuleInstances.FirstOrDefault((ModuleInstanceData m) => m.Id == moduleInstanceId);
+                        ModuleInstanceData moduleInstance = device.ModuleInstances.FirstOrDefault(m => m.Id == moduleInstanceId);
                         if (moduleInstance == null)
                         {
                             moduleInstance = new ModuleInstanceData() { Id = moduleInstanceId };
@@ -415,7 +415,7 @@ namespace ProjectDataExchangeConverter
                         // priority. Its group addresses are still attached to that object. If no
                         // number was found, -1 is compared against uint numbers, and the cast
                         // below turns it into uint.MaxValue.
-                        comObjectInstance = moduleInstance.ComObjectInstances.FirstOrDefault((ComObjectInstanceData a) => a.Number == number);
+                        comObjectInstance = moduleInstance.ComObjectInstances.FirstOrDefault(a => a.Number == number);
                         if (comObjectInstance == null)
                         {
                             comObjectInstance = new ComObjectInstanceData()
@@ -427,7 +427,7 @@ namespace ProjectDataExchangeConverter
                                 FunctionText = functionText,
                                 Description = description,
                                 Size = size,
-                                Priority = priorityColumn != null ? priority : (Knx.Ets.Common.Types.Enumerations.Priority?)null,
+                                Priority = priorityColumn != null ? priority : null,
                             
                                 ReadFlagForSerialization = !string.IsNullOrEmpty(readFlag) ? readFlag : null,
                                 WriteFlagForSerialization = !string.IsNullOrEmpty(writeFlag) ? writeFlag : null,
@@ -441,7 +441,7 @@ namespace ProjectDataExchangeConverter
                     }
                     else
                     {                     
-                        comObjectInstance = device.ComObjectInstances.FirstOrDefault((ComObjectInstanceData a) => a.Number == number);
+                        comObjectInstance = device.ComObjectInstances.FirstOrDefault(a => a.Number == number);
                         if (comObjectInstance == null)
                         {
                             comObjectInstance = new ComObjectInstanceData()
@@ -453,7 +453,7 @@ namespace ProjectDataExchangeConverter
                                 FunctionText = functionText,
                                 Description = description,
                                 Size = size,
-                                Priority = priorityColumn != null ? priority : (Knx.Ets.Common.Types.Enumerations.Priority?)null,
+                                Priority = priorityColumn != null ? priority : null,
 
                                 ReadFlagForSerialization = !string.IsNullOrEmpty(readFlag) ? readFlag : null,
                                 WriteFlagForSerialization = !string.IsNullOrEmpty(writeFlag) ? writeFlag : null,
@@ -481,7 +481,7 @@ namespace ProjectDataExchangeConverter
                                 // Group addresses are shared across the installation and matched
                                 // by numeric value. Rows that name the same address reuse one
                                 // entry.
-                                GroupAddressData groupAddress = installation.GroupAddresses.FirstOrDefault((GroupAddressData a) => a.Address == address);
+                                GroupAddressData groupAddress = installation.GroupAddresses.FirstOrDefault(a => a.Address == address);
                                 if (groupAddress == null)
                                 {
                                     groupAddress = new GroupAddressData(address) { Id = CreateLocalId() };

@@ -6,8 +6,6 @@ using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 using Lorvinor.Ets4Addins.ProjectDataExchange.XmlData;
 using Knx.Ets.Common.Types.Enumerations;
-using DataSet = System.Data.DataSet;
-using Path = System.IO.Path;
 
 namespace ProjectDataExchangeConverter
 {
@@ -20,33 +18,33 @@ namespace ProjectDataExchangeConverter
     /// </summary>
     private static void TransformSpacesFromDataSet (TransformFromDataSetContext context, DataSet dataSet, ProjectData project)
     {
-      System.Data.DataTable spacesTable = dataSet.Tables ["Space"];
-      System.Data.DataTable functionsTable = dataSet.Tables ["Function"];
+      DataTable spacesTable = dataSet.Tables ["Space"];
+      DataTable functionsTable = dataSet.Tables ["Function"];
       if (spacesTable == null && functionsTable == null)
       {
         return;
       }
 
-      System.Data.DataColumn spaceIdColumn = spacesTable?.Columns["Id"];
-      System.Data.DataColumn spaceLevelColum = spacesTable?.Columns ["Level"];
-      System.Data.DataColumn spaceTypeColumn = spacesTable?.Columns ["SpaceType"];
-      System.Data.DataColumn spaceNumberColumn = spacesTable?.Columns ["Number"];
-      System.Data.DataColumn spaceNameColumn = spacesTable?.Columns ["Name"];
-      System.Data.DataColumn spaceUsageColumn = spacesTable?.Columns ["Usage"];
-      System.Data.DataColumn spaceCommentColumn = spacesTable?.Columns ["Comment"];
-      System.Data.DataColumn spaceDescriptionColumn = spacesTable?.Columns ["Description"];
-      System.Data.DataColumn spaceCompletionStatusColumn = spacesTable?.Columns ["CompletionStatus"];
+      DataColumn spaceIdColumn = spacesTable?.Columns["Id"];
+      DataColumn spaceLevelColumn = spacesTable?.Columns ["Level"];
+      DataColumn spaceTypeColumn = spacesTable?.Columns ["SpaceType"];
+      DataColumn spaceNumberColumn = spacesTable?.Columns ["Number"];
+      DataColumn spaceNameColumn = spacesTable?.Columns ["Name"];
+      DataColumn spaceUsageColumn = spacesTable?.Columns ["Usage"];
+      DataColumn spaceCommentColumn = spacesTable?.Columns ["Comment"];
+      DataColumn spaceDescriptionColumn = spacesTable?.Columns ["Description"];
+      DataColumn spaceCompletionStatusColumn = spacesTable?.Columns ["CompletionStatus"];
 
-      System.Data.DataColumn functionIdColumn = null;
-      System.Data.DataColumn functionSpaceIdColumn = null;
-      System.Data.DataColumn functionSpaceNameColumn = null;
-      System.Data.DataColumn functionTypeColumn = null;
-      System.Data.DataColumn functionNumberColumn = null;
-      System.Data.DataColumn functionNameColumn = null;
-      System.Data.DataColumn functionCommentColumn = null;
-      System.Data.DataColumn functionDescriptionColumn = null;
-      System.Data.DataColumn functionCompletionStatusColumn = null;
-      System.Data.DataColumn functionGroupAddressesColumn = null;
+      DataColumn functionIdColumn = null;
+      DataColumn functionSpaceIdColumn = null;
+      DataColumn functionSpaceNameColumn = null;
+      DataColumn functionTypeColumn = null;
+      DataColumn functionNumberColumn = null;
+      DataColumn functionNameColumn = null;
+      DataColumn functionCommentColumn = null;
+      DataColumn functionDescriptionColumn = null;
+      DataColumn functionCompletionStatusColumn = null;
+      DataColumn functionGroupAddressesColumn = null;
 
       var trackedFunctionRowIndices = new HashSet<int> ();
 
@@ -81,10 +79,10 @@ namespace ProjectDataExchangeConverter
 
         var spaceStack = new Stack<BuildingPartData> ();
 
-        foreach (System.Data.DataRow spaceRow in spacesTable.Rows.Cast<System.Data.DataRow> ())
+        foreach (DataRow spaceRow in spacesTable.Rows.Cast<DataRow> ())
         {
           var spaceId = spaceIdColumn != null ? ParseString (spaceRow [spaceIdColumn], true) : null;
-          var spaceLevel = ParseInt (spaceLevelColum != null ? spaceRow [spaceLevelColum] : null, 0);
+          var spaceLevel = ParseInt (spaceLevelColumn != null ? spaceRow [spaceLevelColumn] : null, 0);
           var spaceType = spaceTypeColumn != null ? ParseString (spaceRow [spaceTypeColumn], true) : null;
           var spaceNumber = spaceNumberColumn != null ? ParseString (spaceRow [spaceNumberColumn], true) : null;
           var spaceName = spaceNameColumn != null ? ParseString (spaceRow [spaceNameColumn], true) : null;
@@ -164,7 +162,7 @@ namespace ProjectDataExchangeConverter
           if (trackedFunctionRowIndices.Contains (i))
             continue;
           var functionRow = functionsTable.Rows [i];
-          var functionSpace = (BuildingPartData) null;
+          BuildingPartData functionSpace = null;
           string functionSpaceId = null;
           // Direct cast: a SpaceId cell that is not null and not a string throws
           // InvalidCastException here.
@@ -228,10 +226,10 @@ namespace ProjectDataExchangeConverter
     /// </summary>
     private static BuildingFunctionData TransformFunctionsFromDataSet (
       TransformFromDataSetContext context, DataRow functionRow, InstallationData installation, BuildingPartData buildingPart,
-      System.Data.DataColumn functionSpaceIdColumn, System.Data.DataColumn functionSpaceNameColumn,
-      System.Data.DataColumn functionTypeColumn, System.Data.DataColumn functionGroupAddressesColumn,
-      System.Data.DataColumn functionIdColumn, System.Data.DataColumn functionNumberColumn, System.Data.DataColumn functionNameColumn,
-      System.Data.DataColumn functionCommentColumn, System.Data.DataColumn functionDescriptionColumn, System.Data.DataColumn functionCompletionStatusColumn)
+      DataColumn functionSpaceIdColumn, DataColumn functionSpaceNameColumn,
+      DataColumn functionTypeColumn, DataColumn functionGroupAddressesColumn,
+      DataColumn functionIdColumn, DataColumn functionNumberColumn, DataColumn functionNameColumn,
+      DataColumn functionCommentColumn, DataColumn functionDescriptionColumn, DataColumn functionCompletionStatusColumn)
     {
       string functionSpaceId = null;
       if (functionSpaceIdColumn != null && !functionRow.IsNull (functionSpaceIdColumn))
@@ -324,7 +322,7 @@ namespace ProjectDataExchangeConverter
     /// </summary>
     private static void TransformTradesFromDataSet (TransformFromDataSetContext context, DataSet dataSet, ProjectData project)
     {
-      System.Data.DataTable tradesTable = dataSet.Tables ["Trade"];
+      DataTable tradesTable = dataSet.Tables ["Trade"];
       if (tradesTable == null)
       {
         return;
@@ -332,13 +330,13 @@ namespace ProjectDataExchangeConverter
 
       // Missing columns stay null and the matching properties stay null, except Level, which
       // defaults to 0 and makes that row top-level.
-      System.Data.DataColumn tradeIdColumn = tradesTable.Columns ["Id"];
-      System.Data.DataColumn tradeLevelColum = tradesTable.Columns ["Level"];
-      System.Data.DataColumn tradeNumberColumn = tradesTable.Columns ["Number"];
-      System.Data.DataColumn tradeNameColumn = tradesTable.Columns ["Name"];
-      System.Data.DataColumn tradeCommentColumn = tradesTable.Columns ["Comment"];
-      System.Data.DataColumn tradeDescriptionColumn = tradesTable.Columns ["Description"];
-      System.Data.DataColumn tradeCompletionStatusColumn = tradesTable.Columns ["CompletionStatus"];
+      DataColumn tradeIdColumn = tradesTable.Columns ["Id"];
+      DataColumn tradeLevelColumn = tradesTable.Columns ["Level"];
+      DataColumn tradeNumberColumn = tradesTable.Columns ["Number"];
+      DataColumn tradeNameColumn = tradesTable.Columns ["Name"];
+      DataColumn tradeCommentColumn = tradesTable.Columns ["Comment"];
+      DataColumn tradeDescriptionColumn = tradesTable.Columns ["Description"];
+      DataColumn tradeCompletionStatusColumn = tradesTable.Columns ["CompletionStatus"];
 
       var installation = project.Installations.FirstOrDefault ();
       if (installation == null)
@@ -351,10 +349,10 @@ namespace ProjectDataExchangeConverter
 
       var tradeStack = new Stack<TradeData> ();
 
-      foreach (System.Data.DataRow tradeRow in tradesTable.Rows.Cast<System.Data.DataRow> ())
+      foreach (DataRow tradeRow in tradesTable.Rows.Cast<DataRow> ())
       {
         var tradeId = tradeIdColumn != null ? ParseString (tradeRow [tradeIdColumn], true) : null;
-        var tradeLevel = ParseInt (tradeLevelColum != null ? tradeRow [tradeLevelColum] : null, 0);
+        var tradeLevel = ParseInt (tradeLevelColumn != null ? tradeRow [tradeLevelColumn] : null, 0);
         var tradeNumber = tradeNumberColumn != null ? ParseString (tradeRow [tradeNumberColumn], true) : null;
         var tradeName = tradeNameColumn != null ? ParseString (tradeRow [tradeNameColumn], true) : null;
         var tradeComment = tradeCommentColumn != null ? ParseString (tradeRow [tradeCommentColumn], true) : null;

@@ -806,10 +806,10 @@ namespace ProjectDataExchangeConverter
       {
         // The range transform relies on parents coming before children, so the entries are taken
         // in address order: "01", "01/1", "01/2", "02".
-        foreach (var new_range in derivedRanges.OrderBy(r => r.Key, StringComparer.Ordinal))
+        foreach (var newRange in derivedRanges.OrderBy(r => r.Key, StringComparer.Ordinal))
         {
           int level = 0;
-          var levels = new_range.Key.Split('/');
+          var levels = newRange.Key.Split('/');
           if (levels.Length == 1)
           {
             level = 0;
@@ -821,7 +821,7 @@ namespace ProjectDataExchangeConverter
 
           // The values follow the GroupRange column order: Id, Level, Address, Name, Comment,
           // Description, Unfiltered.
-          groupRangeTable.Rows.Add(CreateLocalId(), level, new_range.Key, new_range.Value, null, null, DBNull.Value);
+          groupRangeTable.Rows.Add(CreateLocalId(), level, newRange.Key, newRange.Value, null, null, DBNull.Value);
         }
 
         if (groupRangeTable.Rows.Count > 0)
