@@ -240,14 +240,14 @@ namespace ProjectDataExchangeConverter
                             // Throws KeyNotFoundException if a function point references a role
                             // missing from DatapointRoles.
                             string roleName = roleNamesById[role];
-                            string text2 = (string)functionPoint.Attribute("Text");
+                            string functionPointText = (string)functionPoint.Attribute("Text");
                             // Function-point translations are keyed as
                             // "<functionTypeId>_<roleId>".
-                            string translation2 = GetMasterDataTranslation(mdtu, id + '_' + role, "Text");
-                            if (!roleNameConverter._externalToInternal.ContainsKey(text2))
-                                roleNameConverter._externalToInternal.Add(text2, roleName);
-                            if (translation2 != null && !roleNameConverter._externalToInternal.ContainsKey(translation2))
-                                roleNameConverter._externalToInternal.Add(translation2, roleName);
+                            string functionPointTranslation = GetMasterDataTranslation(mdtu, id + '_' + role, "Text");
+                            if (!roleNameConverter._externalToInternal.ContainsKey(functionPointText))
+                                roleNameConverter._externalToInternal.Add(functionPointText, roleName);
+                            if (functionPointTranslation != null && !roleNameConverter._externalToInternal.ContainsKey(functionPointTranslation))
+                                roleNameConverter._externalToInternal.Add(functionPointTranslation, roleName);
                         }
                     }
                 }
@@ -322,15 +322,15 @@ namespace ProjectDataExchangeConverter
                         {
                             foreach (XElement datapointSubtype in datapointSubtypes.Elements(ns + "DatapointSubtype"))
                             {
-                                string id2 = (string)datapointSubtype.Attribute("Id");
-                                string name2 = (string)datapointSubtype.Attribute("Name");
-                                string text2 = (string)datapointSubtype.Attribute("Text");
-                                if (!converter._externalToInternal.ContainsKey(name2))
-                                    converter._externalToInternal.Add(name2, id2);
-                                if (text2 != null && !converter._externalToInternal.ContainsKey(text2))
-                                    converter._externalToInternal.Add(text2, id2);
-                                if (!converter._internalToExternal.ContainsKey(id2))
-                                    converter._internalToExternal.Add(id2, name2);
+                                string subtypeId = (string)datapointSubtype.Attribute("Id");
+                                string subtypeName = (string)datapointSubtype.Attribute("Name");
+                                string subtypeText = (string)datapointSubtype.Attribute("Text");
+                                if (!converter._externalToInternal.ContainsKey(subtypeName))
+                                    converter._externalToInternal.Add(subtypeName, subtypeId);
+                                if (subtypeText != null && !converter._externalToInternal.ContainsKey(subtypeText))
+                                    converter._externalToInternal.Add(subtypeText, subtypeId);
+                                if (!converter._internalToExternal.ContainsKey(subtypeId))
+                                    converter._internalToExternal.Add(subtypeId, subtypeName);
                             }
                         }
                     }

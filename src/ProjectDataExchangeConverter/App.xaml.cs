@@ -34,19 +34,19 @@ namespace ProjectDataExchangeConverter
                     int pos = arg.IndexOfAny(new char[] { '=', ':' });
                     // The option "pos >= 1" covers only separators after the prefix character, so
                     // a separator at position 0 is treated as part of the name.
-                    string opt = pos >= 1 ? arg.Substring(1, pos - 1) : arg.Substring(1);
-                    string parg = pos >= 1 ? arg.Substring(pos + 1) : null;
+                    string option = pos >= 1 ? arg.Substring(1, pos - 1) : arg.Substring(1);
+                    string value = pos >= 1 ? arg.Substring(pos + 1) : null;
 
-                    switch (opt.ToLowerInvariant())
+                    switch (option.ToLowerInvariant())
                     {
                         case "lang":
-                            if (parg != null)
+                            if (value != null)
                             {
                                 try
                                 {
                                     // An invalid culture name is ignored and the default UI
                                     // culture stays in effect.
-                                    Thread.CurrentThread.CurrentUICulture = new CultureInfo(parg);
+                                    Thread.CurrentThread.CurrentUICulture = new CultureInfo(value);
                                 }
                                 catch (Exception)
                                 {

@@ -65,9 +65,9 @@ namespace ProjectDataExchangeConverter
                 {
                     try
                     {
-                        UpdateInfo ui = LookForUpdatesFromUris(installedVersion, uri);
-                        if (ui != null)
-                            return ui;
+                        UpdateInfo update = LookForUpdatesFromUri(installedVersion, uri);
+                        if (update != null)
+                            return update;
                     }
                     catch (Exception)
                     {
@@ -83,7 +83,7 @@ namespace ProjectDataExchangeConverter
             }
         }
 
-        private static UpdateInfo LookForUpdatesFromUris(Version installedVersion, string uri)
+        private static UpdateInfo LookForUpdatesFromUri(Version installedVersion, string uri)
         {
             WebRequest req = WebRequest.Create(uri);
             if (req is HttpWebRequest)
@@ -113,9 +113,9 @@ namespace ProjectDataExchangeConverter
                 List<UpdateInfo> updates = new List<UpdateInfo>();
                 foreach (SyndicationItem item in feed.Items)
                 {
-                    UpdateInfo ui = new UpdateInfo();
+                    UpdateInfo update = new UpdateInfo();
                     if (item.Content is TextSyndicationContent)
-                        ui.Content = ((TextSyndicationContent)item.Content).Text;
+                        update.Content = ((TextSyndicationContent)item.Content).Text;
 
                     foreach (SyndicationLink link in item.Links)
                     {
@@ -123,11 +123,11 @@ namespace ProjectDataExchangeConverter
                         // "related" link supplies the release notes.
                         if (string.Equals(link.RelationshipType, "enclosure", StringComparison.Ordinal))
                         {
-                            ui.Url = link.Uri.AbsoluteUri;
-                            ui.Size = link.Length;
+                            update.Url = link.Uri.AbsoluteUri;
+                            update.Size = link.Length;
                         }
                         if (string.Equals(link.RelationshipType, "related", StringComparison.Ordinal))
-                            ui.ReleaseNotesUrl = link.Uri.AbsoluteUri;
+                            update.ReleaseNotesUrl = link.Uri.AbsoluteUri;
                     }
 
                     foreach (SyndicationElementExtension ext in item.ElementExtensions)
@@ -137,13 +137,13 @@ namespace ProjectDataExchangeConverter
                         {
                             // A malformed version string throws here and makes the whole feed
                             // fail. The caller then tries the next address.
-                            ui.Version = new Version(ext.GetObject<string>());
+                            update.Version = new Version(ext.GetObject<string>());
                         }
                     }
 
                     // Items without a download link or version are skipped.
-                    if (ui.Url != null && ui.Version != null)
-                        updates.Add(ui);
+                    if (update.Url != null && update.Version != null)
+                        updates.Add(update);
                 }
 
                 return (from u in updates where u.Version > installedVersion orderby u.Version descending select u).FirstOrDefault();

@@ -973,9 +973,9 @@ namespace Lorvinor.Ets4Addins.ProjectDataExchange.XmlData
             if (
                 TemplateDeviceRefData != null &&
                 !string.IsNullOrEmpty(TemplateDeviceRefData.RefId) &&
-                context.DeviceTemplates.TryGetValue(TemplateDeviceRefData.RefId, out var templateDeviceData1))
+                context.DeviceTemplates.TryGetValue(TemplateDeviceRefData.RefId, out var templateDeviceData))
             {
-                TemplateDeviceRefData.TemplateDeviceData = templateDeviceData1;
+                TemplateDeviceRefData.TemplateDeviceData = templateDeviceData;
             }
 
             // The lists are only walked if they were created, so devices without these children do

@@ -116,7 +116,7 @@ namespace Lorvinor.Ets4Addins.ProjectDataExchange.XmlData
                     // Only 0 to 15 are accepted, for example 16 throws.
                     if (value > 15)
                     {
-                        throw new ArgumentOutOfRangeException(nameof(value), (object) value, Resources.ValidationError_LineAddressRange);
+                        throw new ArgumentOutOfRangeException(nameof(value), value, Resources.ValidationError_LineAddressRange);
                     }
 
                     // check if there is already a line with this address.
@@ -178,7 +178,7 @@ namespace Lorvinor.Ets4Addins.ProjectDataExchange.XmlData
                     // For PL the allowed range is 1 to 255; 0 and 256 both throw.
                     if (value == 0 || value > 0xFF)
                     {
-                        throw new ArgumentOutOfRangeException(nameof(value), (object) value, Resources.ValidationError_DomainAddressRange);
+                        throw new ArgumentOutOfRangeException(nameof(value), value, Resources.ValidationError_DomainAddressRange);
                     }
                 }
 

@@ -59,7 +59,7 @@ namespace Lorvinor.EtsApps.AppFramework.Service
                     if (_owner == null)
                     {
                         // Try our best and find the window that owns this dialog service
-                        var child = _dependencyObject as DependencyObject;
+                        var child = _dependencyObject;
                         while (child != null && !(child is Window))
                         {
                             child = VisualTreeHelper.GetParent(child);
@@ -259,9 +259,9 @@ namespace Lorvinor.EtsApps.AppFramework.Service
             {
                 // FolderBrowserDialog is a Windows Forms dialog and needs an IWin32Window owner,
                 // so the WPF window's handle is wrapped.
-                System.Windows.Forms.IWin32Window okOwner = new WindowWrapper(new WindowInteropHelper(this.Owner).Handle);
+                System.Windows.Forms.IWin32Window ownerWindow = new WindowWrapper(new WindowInteropHelper(this.Owner).Handle);
 
-                return (fbd.ShowDialog(okOwner) == System.Windows.Forms.DialogResult.OK) ? fbd.SelectedPath : null;
+                return (fbd.ShowDialog(ownerWindow) == System.Windows.Forms.DialogResult.OK) ? fbd.SelectedPath : null;
             }
         }
 
