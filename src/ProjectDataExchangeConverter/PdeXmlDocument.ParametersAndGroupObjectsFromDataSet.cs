@@ -12,7 +12,7 @@ namespace ProjectDataExchangeConverter
 {
 	public partial class PdeXmlDocument
 	{
-        #region Hilfsmethoden
+        #region DataSet transform
 
         /// <summary>
         /// Merges the DeviceParameter table into the first installation's topology. Devices, areas,

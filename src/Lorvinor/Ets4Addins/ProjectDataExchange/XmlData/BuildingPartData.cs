@@ -239,24 +239,24 @@ namespace Lorvinor.Ets4Addins.ProjectDataExchange.XmlData
 				var list = new List<string>();
 				list.Add(Name ?? "");
 
-				var t = ParentBuildingPartData;
-				while (t != null)
+				var parent = ParentBuildingPartData;
+				while (parent != null)
 				{
-					list.Add(t.Name ?? "");
-					t = t.ParentBuildingPartData;
+					list.Add(parent.Name ?? "");
+					parent = parent.ParentBuildingPartData;
 				}
 
 				// Names were collected from this part upward, so they are reversed to read root
 				// first.
 				list.Reverse();
 
-				var v = new StringBuilder();
+				var fullText = new StringBuilder();
 				foreach (var item in list)
 				{
-					v.AppendFormat("{0}{1}", v.Length > 0 ? "/" : "", item);
+					fullText.AppendFormat("{0}{1}", fullText.Length > 0 ? "/" : "", item);
 				}
 
-				return v.ToString();
+				return fullText.ToString();
 			}
 		}
 
